@@ -1,0 +1,17 @@
+using Eto;
+using Eto.Forms;
+using WelviMex.Basic;
+
+
+namespace WelviMex.Common
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    public class PrinterSettingToolsW32
+    {
+        public PrinterSettingToolsW32()
+        {
+        }
+    }
+}
