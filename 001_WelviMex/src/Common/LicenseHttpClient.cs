@@ -89,6 +89,10 @@ public class LicenseHttpClient
         try
         {
             string [] serverAdrs = {"https://register1.vendor.example", "https://register2.vendor.example", "https://register3.vendor.example"};
+            // A user setting "activationServers" (base URLs, comma- or space-separated) replaces the list.
+            string serverSetting = CommonMethods.UserSettingsRead ("activationServers", null) as string;
+            if (!string.IsNullOrWhiteSpace (serverSetting))
+                serverAdrs = serverSetting.Split (new [] {',', ' '}, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < serverAdrs.Length; ++i)
             {
                 clResponse = await GetLicFromSingleServerAsync (serverAdrs [i], timeOutSecAll / serverAdrs.Length, requestBody);

@@ -6,8 +6,8 @@ namespace lordazaProfiler.XamMac
     {
         static void Main(string[] args)
         {
-            // Create the Eto application on the XamMac2 backend first.
-            var app = new Eto.Forms.Application(Eto.Platforms.XamMac2);
+            // Create the Eto application on the macOS backend first.
+            var app = new Eto.Forms.Application(Eto.Platforms.macOS);
 
             // Set the default UI culture before the main form is constructed so its localized
             // resources load in the user's chosen language.
