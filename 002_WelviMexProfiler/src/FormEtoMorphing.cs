@@ -155,6 +155,82 @@ namespace WelviMex.Profiler
         private CheckBox chkShowPrint;
         private RadioButtonList rbMouseMove;
 
+        public FormEtoMorphing(Morphing morphing, double relFieldSizeEdge, Bitmap image, EdlChart chart, string printConfigFileName, string imageFileName)
+        {
+            this.morphing = morphing;
+            // Backup for FormClosing, which restores it when leaving without OK.
+            morphBkp = HeMe.DeepObjectCopy(morphing) as Morphing;
+            myImage = image;
+            this.chart = chart;
+            drawLock = new object();
+
+            // Shows the action the mouse would do; InitializeComponent puts it into its group box.
+            rbMouseMove = new RadioButtonList
+            {
+                Orientation = Orientation.Vertical,
+                Spacing = LBEtoCommon.SpacingS,
+                Padding = LBEtoCommon.Padding,
+                ToolTip = Resources.TT_MorphRbMouseMove,
+                // Selection goes by key, so each value needs its own.
+                ItemKeyBinding = Binding.Delegate((enmMouseMove m) => m.ToString()),
+                ItemTextBinding = Binding.Delegate((enmMouseMove m) =>
+                {
+                    switch (m)
+                    {
+                        case enmMouseMove.ePan: return Resources.Rbt_ePan;
+                        case enmMouseMove.eGridMove: return Resources.Rbt_eGridMove;
+                        case enmMouseMove.ePointMove: return Resources.Rbt_ePointMove;
+                        default: return Resources.Rbt_ePointMoveFine;
+                    }
+                }),
+                // Last, since the buttons are made with the bindings above.
+                DataStore = new object[] { enmMouseMove.ePan, enmMouseMove.eGridMove, enmMouseMove.ePointMove, enmMouseMove.ePointMoveFine },
+            };
+
+            InitializeComponent();
+
+            RelFieldSizeEdge = relFieldSizeEdge;
+            Title = Resources.Lab_MorphTitle + " - " + System.IO.Path.GetFileName(printConfigFileName) + " - " + System.IO.Path.GetFileName(imageFileName);
+
+            btnPrecInc.Click += btnPrecInc_Click;
+            btnPrecDec.Click += btnPrecDec_Click;
+            btnRotLeft.Click += btnRotLeft_Click;
+            btnRotRight.Click += btnRotRight_Click;
+            btnSizeP.Click += btnGInc1_Click;
+            btnSizePP.Click += btnGInc2_Click;
+            btnSizeM.Click += btnGDec1_Click;
+            btnSizeMM.Click += btnGDec2_Click;
+            btnUndo.Click += btnUndo_Click;
+            btnZoomInc.Click += btnZInc1_Click;
+            btnZoomDec.Click += btnZDec1_Click;
+            btnZoomFit.Click += btnZoomFit_Click;
+            tbZoom.ValueChanged += tbZoom_ValueChanged;
+            tbSize.ValueChanged += tbSize_Scroll;
+            chkShowPrint.CheckedChanged += chkShowPrint_CheckedChanged;
+            scrollpanel.Scroll += Scrollpanel_Scroll;
+            pictureBox1.MouseDown += OnMouseDownPic;
+            pictureBox1.MouseDown += OnMouseClick;
+            pictureBox1.MouseMove += OnMouseMovePic;
+            pictureBox1.MouseUp += OnMouseUpPic;
+            pictureBox1.MouseEnter += OnMouseEnterPic;
+            pictureBox1.MouseWheel += OnMouseWheel;
+            KeyDown += Form_KeyDown;
+            KeyUp += Form_KeyUp;
+            Closing += FormClosing;
+
+            Shown += (sender, e) =>
+            {
+                // An empty image cannot be fitted or drawn.
+                if ((myImage?.Width ?? 0) < 1 || (myImage?.Height ?? 0) < 1)
+                {
+                    MessageBox.Show(this, Resources.Warn_MorphImgEmpty, MessageBoxType.Warning);
+                    return;
+                }
+                ZoomFit();
+                EnDisableControls();
+            };
+        }
+
         
         void FieldSizeChangeHandler()
         {

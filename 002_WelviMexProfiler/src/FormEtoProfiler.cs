@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
-using HelpNDoc.Local;
 using WelviMex.Basic;
 using WelviMex.Common;
 using WelviMex.MultiPlatformUI;
-using MultiPlatformUI;
 
 namespace WelviMex.Profiler
 {
@@ -68,7 +66,7 @@ namespace WelviMex.Profiler
             // An expired beta version asks to quit before any panel is built.
             if (LiPo.IsBetaTestVersion && LiPo.IsBetaTestExpired)
             {
-                MessageBox.Show(Properties.Resources.Msg_TestExpired, Properties.Resources.Error_colymp, MessageBoxType.Information);
+                MessageBox.Show(Resources.Msg_TestExpired, Resources.Error_colymp, MessageBoxType.Information);
                 Application.Instance.Quit();
             }
 
@@ -80,13 +78,13 @@ namespace WelviMex.Profiler
                 panelEval = new PanelEval(this);
                 panelExport = new PanelExport(this);
 
-                tabItems[(int)enmPanels.ePrinter] = new TabItem(Properties.Resources.Pan_ePrinter, new PanelPrinter(this));
-                tabItems[(int)enmPanels.eFileName] = new TabItem(Properties.Resources.Pan_eFileName, new PanelFileName(this));
-                tabItems[(int)enmPanels.ePrint] = new TabItem(Properties.Resources.Pan_ePrint, new PanelPrint(this));
-                tabItems[(int)enmPanels.eDry] = new TabItem(Properties.Resources.Pan_eDry, new PanelDry(this));
-                tabItems[(int)enmPanels.ePhoto] = new TabItem(Properties.Resources.Pan_ePhoto, new PanelPhoto(this));
-                tabItems[(int)enmPanels.eEval] = new TabItem(Properties.Resources.Pan_eEval, panelEval);
-                tabItems[(int)enmPanels.eExport] = new TabItem(Properties.Resources.Pan_eExport, panelExport);
+                tabItems[(int)enmPanels.ePrinter] = new TabItem(Resources.Pan_ePrinter, new PanelPrinter(this));
+                tabItems[(int)enmPanels.eFileName] = new TabItem(Resources.Pan_eFileName, new PanelFileName(this));
+                tabItems[(int)enmPanels.ePrint] = new TabItem(Resources.Pan_ePrint, new PanelPrint(this));
+                tabItems[(int)enmPanels.eDry] = new TabItem(Resources.Pan_eDry, new PanelDry(this));
+                tabItems[(int)enmPanels.ePhoto] = new TabItem(Resources.Pan_ePhoto, new PanelPhoto(this));
+                tabItems[(int)enmPanels.eEval] = new TabItem(Resources.Pan_eEval, panelEval);
+                tabItems[(int)enmPanels.eExport] = new TabItem(Resources.Pan_eExport, panelExport);
 
                 for (int i = 0; i < tabItems.Length; i++)
                 {
@@ -126,6 +124,7 @@ namespace WelviMex.Profiler
             cmdSave.Executed += (sender, e) => Save();
             cmdSaveAS.Executed += (sender, e) => SaveAs();
             cmdQuit.Executed += (sender, e) => Application.Instance.Quit();
+            cmdClose.Executed += (sender, e) => Close();
             cmdICCExport.Executed += (sender, e) => ExportIccProfile();
 
             cmdLangSettings.Executed += CmdLangSettings_Executed;
@@ -225,7 +224,7 @@ namespace WelviMex.Profiler
             var fileName = FileNameOfDragEvent(e);
             // A pcf file may be dropped on any page, but an image only on the evaluation or export
             // page, the pages that can use it. Without an effect set the drop is refused.
-            if (CommonMethods.IsPcfFile(fileName) || (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.FarbskalaDefault) && (selectedPage == enmPanels.eEval || selectedPage == enmPanels.eExport)))
+            if (CommonMethods.IsPcfFile(fileName) || (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw) && (selectedPage == enmPanels.eEval || selectedPage == enmPanels.eExport)))
                 e.Effects = DragEffects.Link | DragEffects.Copy | DragEffects.Move;
         }
 
@@ -242,7 +241,7 @@ namespace WelviMex.Profiler
                     Vm.Load(fileName);
                 }
 
-                if (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.FarbskalaDefault))
+                if (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw))
                 {
                     // The target of an image depends on the current page: evaluation measures it
                     // and export loads it as a sample.
@@ -302,13 +301,13 @@ namespace WelviMex.Profiler
             {
                 switch (value)
                 {
-                    case enmPanels.ePrinter: Vm.WizPage = PrintConfig.enmWizPage.ePrinter; break;
-                    case enmPanels.eFileName: Vm.WizPage = PrintConfig.enmWizPage.eFileName; break;
-                    case enmPanels.ePrint:    Vm.WizPage = PrintConfig.enmWizPage.ePrint; break;
-                    case enmPanels.eDry:      Vm.WizPage = PrintConfig.enmWizPage.eDry; break;
-                    case enmPanels.ePhoto:    Vm.WizPage = PrintConfig.enmWizPage.ePhoto; break;
-                    case enmPanels.eEval:     Vm.WizPage = PrintConfig.enmWizPage.eEval; break;
-                    case enmPanels.eExport:   Vm.WizPage = PrintConfig.enmWizPage.eExport; break;
+                    case enmPanels.ePrinter: Vm.WizPage = PrintConfig.enmWizPage.Printer; break;
+                    case enmPanels.eFileName: Vm.WizPage = PrintConfig.enmWizPage.NameSel; break;
+                    case enmPanels.ePrint:    Vm.WizPage = PrintConfig.enmWizPage.Print; break;
+                    case enmPanels.eDry:      Vm.WizPage = PrintConfig.enmWizPage.PrintDry; break;
+                    case enmPanels.ePhoto:    Vm.WizPage = PrintConfig.enmWizPage.Photo; break;
+                    case enmPanels.eEval:     Vm.WizPage = PrintConfig.enmWizPage.Eval; break;
+                    case enmPanels.eExport:   Vm.WizPage = PrintConfig.enmWizPage.Finish; break;
                 }
             }
 
@@ -319,14 +318,14 @@ namespace WelviMex.Profiler
                 // stays as it is.
                 switch (Vm.WizPage)
                 {
-                    case PrintConfig.enmWizPage.ePrinter: return enmPanels.ePrinter;
-                    case PrintConfig.enmWizPage.ePrinterOutDated: return enmPanels.ePrinter;
-                    case PrintConfig.enmWizPage.eFileName: return enmPanels.eFileName;
-                    case PrintConfig.enmWizPage.ePrint: return enmPanels.ePrint;
-                    case PrintConfig.enmWizPage.eDry: return enmPanels.eDry;
-                    case PrintConfig.enmWizPage.ePhoto: return enmPanels.ePhoto;
-                    case PrintConfig.enmWizPage.eEval: return enmPanels.eEval;
-                    case PrintConfig.enmWizPage.eExport: return enmPanels.eExport;
+                    case PrintConfig.enmWizPage.Printer: return enmPanels.ePrinter;
+                    case PrintConfig.enmWizPage.PrinterSett: return enmPanels.ePrinter;
+                    case PrintConfig.enmWizPage.NameSel: return enmPanels.eFileName;
+                    case PrintConfig.enmWizPage.Print: return enmPanels.ePrint;
+                    case PrintConfig.enmWizPage.PrintDry: return enmPanels.eDry;
+                    case PrintConfig.enmWizPage.Photo: return enmPanels.ePhoto;
+                    case PrintConfig.enmWizPage.Eval: return enmPanels.eEval;
+                    case PrintConfig.enmWizPage.Finish: return enmPanels.eExport;
                     default: return enmPanels.eCount;
                 }
             }
@@ -368,15 +367,15 @@ namespace WelviMex.Profiler
             // the page right after it. Unknown statuses fall back to the printer page only.
             switch (status)
             {
-                case PrintConfig.enmStatus.ePrinterMissing             : maxIndex = enmPanels.ePrinter;  break;
-                case PrintConfig.enmStatus.ePrinterMissingAndOutdated  : maxIndex = enmPanels.eFileName;  break;
-                case PrintConfig.enmStatus.ePrinterOutDated            : maxIndex = enmPanels.eFileName;  break;
-                case PrintConfig.enmStatus.eFileNameMissing            : maxIndex = enmPanels.ePrint;    break;
-                case PrintConfig.enmStatus.ePrintingMissing            : maxIndex = enmPanels.eDry;      break;
-                case PrintConfig.enmStatus.ePrintedAndDryingIsOk       : maxIndex = enmPanels.ePhoto;    break;
-                case PrintConfig.enmStatus.ePhotoMissing               : maxIndex = enmPanels.eEval;     break;
-                case PrintConfig.enmStatus.eEvalMissing                : maxIndex = enmPanels.eExport;   break;
-                case PrintConfig.enmStatus.eIsOK                       : maxIndex = enmPanels.eExport;   break;
+                case PrintConfig.enmStatus.Start                       : maxIndex = enmPanels.ePrinter;  break;
+                case PrintConfig.enmStatus.PrinterFin                  : maxIndex = enmPanels.eFileName;  break;
+                case PrintConfig.enmStatus.PrinterSettFin              : maxIndex = enmPanels.eFileName;  break;
+                case PrintConfig.enmStatus.NameSelFin                  : maxIndex = enmPanels.ePrint;    break;
+                case PrintConfig.enmStatus.PrintFin                    : maxIndex = enmPanels.eDry;      break;
+                case PrintConfig.enmStatus.PrintDryFin                 : maxIndex = enmPanels.ePhoto;    break;
+                case PrintConfig.enmStatus.PhotoFin                    : maxIndex = enmPanels.eEval;     break;
+                case PrintConfig.enmStatus.EvalFin                     : maxIndex = enmPanels.eExport;   break;
+                case PrintConfig.enmStatus.CalFin                      : maxIndex = enmPanels.eExport;   break;
                 default                                                : maxIndex = enmPanels.ePrinter;  break;
             }
 

@@ -105,7 +105,7 @@ namespace WelviMex.Profiler
 		/// Relies on the enum order: every status numerically below ChartDried shows the drying
 		/// step.
 		/// </summary>
-		public bool StatusShowDry => (int)Config.CaliStatus < (int)enmStatus.ChartDried;
+		public bool StatusShowDry => (int)Config.CaliStatus < (int)enmStatus.PrintDryFin;
 
 		// tries to adapt to status and returns true if could set it
         public bool AdaptStatus(PrintConfig.enmStatus newStatus)
@@ -362,13 +362,13 @@ namespace WelviMex.Profiler
 			{
 				switch (RendIntent)
 				{
-					case enmRendIntent.Perceptual:
+					case enmRendIntent.eINTENT_PERCEPTUAL:
 						return NSColorRenderingIntent.Perceptual;
-					case enmRendIntent.Relative:
+					case enmRendIntent.eINTENT_RELATIVE_COLORIMETRIC:
 						return NSColorRenderingIntent.RelativeColorimetric;
-					case enmRendIntent.Saturation:
+					case enmRendIntent.eINTENT_SATURATION:
 						return NSColorRenderingIntent.Saturation;
-					case enmRendIntent.Absolute:
+					case enmRendIntent.eINTENT_ABSOLUTE_COLORIMETRIC:
 						return NSColorRenderingIntent.AbsoluteColorimetric;
 					default:
 						return NSColorRenderingIntent.Default;

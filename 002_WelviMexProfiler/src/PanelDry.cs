@@ -2,7 +2,6 @@ using System;
 using Eto.Forms;
 using WelviMex.Basic;
 using WelviMex.Common;
-using WelviMex.Profiler.Properties;
 
 namespace WelviMex.Profiler
 {
@@ -66,7 +65,7 @@ namespace WelviMex.Profiler
 		void CbSkipDry_CheckedChanged (object sender, EventArgs e)
 		{
 			// Dialog for "Skip Dry Time" was checked
-			VM.AdaptStatus (PrintConfig.enmStatus.PrintedAndConfirmed);
+			VM.AdaptStatus (PrintConfig.enmStatus.PhotoFin);
 		}
 
 		bool UpdateTimeLabel ()
@@ -98,7 +97,7 @@ namespace WelviMex.Profiler
 			if (UpdateTimeLabel ()) {
 				// Runs again on every tick after the time is up, for as long as the timer keeps
 				// going.
-				VM.AdaptStatus (PrintConfig.enmStatus.PrintedAndConfirmed);
+				VM.AdaptStatus (PrintConfig.enmStatus.PhotoFin);
 			}
 		}
 

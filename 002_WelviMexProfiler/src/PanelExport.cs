@@ -80,13 +80,13 @@ namespace WelviMex.Profiler
 
     private void Pic_DragEnter(object sender, DragEventArgs e)
     {
-      if (CommonMethods.IsImageFile(FormEtoProfiler.FileNameOfDragEvent(e), CommonMethods.ImageFileType.eRaw))
+      if (CommonMethods.IsImageFile(FormEtoProfiler.FileNameOfDragEvent(e), CommonMethods.ImageFileType.ImageInclRaw))
         e.Effects = DragEffects.Link | DragEffects.Copy | DragEffects.Move;
     }
     private void Pic_DragDrop(object sender, DragEventArgs e)
     {
       var fileName = FormEtoProfiler.FileNameOfDragEvent(e);
-      if (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.eRaw))
+      if (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw))
       {
         LoadImgSample(fileName);
         // Clearing the effect after loading keeps the drop from also being handled by the default

@@ -2,7 +2,6 @@ using System;
 using Eto.Forms;
 using WelviMex.Basic;
 using WelviMex.Common;
-using WelviMex.Profiler.Properties;
 
 namespace WelviMex.Profiler
 {
@@ -34,7 +33,7 @@ namespace WelviMex.Profiler
 			// completed by a confirmed choice.
 			if (fileDlg.ShowDialog (Parent) == DialogResult.Ok) {
 				VM.FileName = fileDlg.FileName;
-				VM.AdaptStatus (PrintConfig.enmStatus.NameEntered);
+				VM.AdaptStatus (PrintConfig.enmStatus.NameSelFin);
 			}
 		}
 

@@ -3,7 +3,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using WelviMex.Basic;
 using WelviMex.Common;
-using WelviMex.Profiler.Properties;
 
 namespace WelviMex.Profiler
 {
@@ -40,7 +39,7 @@ namespace WelviMex.Profiler
 			doc.Print ();
 
 			VM.SetTimeOfPrintChart (DateTime.Now, Resources.Desc_CaliChartPrinted);
-			VM.AdaptStatus (PrintConfig.enmStatus.Printed);
+			VM.AdaptStatus (PrintConfig.enmStatus.PrintFin);
 		}
 
 		public static void PrintPageBitmap (PrintPageEventArgs e, Bitmap bmp)

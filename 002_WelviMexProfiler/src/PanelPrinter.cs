@@ -38,7 +38,7 @@ namespace WelviMex.Profiler
 			// cancelling leaves both unchanged.
 			if (printDialog.ShowDialog(Parent) == DialogResult.Ok)
 			{
-				VM.AdaptStatus(WelviMex.Common.PrintConfig.enmStatus.OnRGBMonitoredEffectiveWithPrinter1);
+				VM.AdaptStatus(WelviMex.Common.PrintConfig.enmStatus.PrinterSettFin);
 				VM.PrintSettingsChanged();
 			}
 		}

@@ -4,7 +4,6 @@ using System.Globalization;
 using MathNet.Numerics.LinearAlgebra;
 using System.Diagnostics;
 using System.IO;
-using BasicResources;
 using WelviMex.Common;
 using System.Linq;
 using AppKit;

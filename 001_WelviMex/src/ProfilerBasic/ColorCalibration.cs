@@ -84,7 +84,7 @@ namespace WelviMex.ProfilerBasic
                 // The black point is the averaged cell with the lowest Y, taken over the whole
                 // LUT.
                 if (valSum[1] < blackPoint[1])
-                    DraraLio.SetInPlace(blackPoint, valSum);
+                    HeMe.SetInPlace(blackPoint, valSum);
             }
             bMdimValid = true;
         }

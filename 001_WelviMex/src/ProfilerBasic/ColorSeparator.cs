@@ -24,7 +24,7 @@ namespace WelviMex.ProfilerBasic
         /// The composite black used to fill unused ink is weighted toward cyan: 1, .66, .66, which
         /// sums to 2.32.
         /// </summary>
-        static Vector cmyBlack = DraraLio.NewVect3(1, .66, .66);
+        static Vector cmyBlack = HeMe.NewVect3(1, .66, .66);
         static double cmyBlackSum = cmyBlack.Sum();
 
         /// <summary>
@@ -66,17 +66,17 @@ namespace WelviMex.ProfilerBasic
             switch (separMeth)
             {
                 case SeparMethod.eCMY:
-                    DraraLio.SetInPlace(CMYK, ink);
+                    HeMe.SetInPlace(CMYK, ink);
                     break;
                 case SeparMethod.eUCRMax:
                     CMYK[3] = U;
-                    DraraLio.SetInPlace(CMYK, t);
+                    HeMe.SetInPlace(CMYK, t);
                     break;
 
                 case SeparMethod.eUCAMax:
 	                Vector minVector = new Vector(3, min * (maxInkSum - 1.0) / 3);
                     CMYK[3] = U;
-	                DraraLio.SetInPlace(CMYK, minVector);
+	                HeMe.SetInPlace(CMYK, minVector);
                     break;
 
                 case SeparMethod.eK_CMYNeugeb:
@@ -92,7 +92,7 @@ namespace WelviMex.ProfilerBasic
                     if (neutralsSum > maxInkSum - U)
                         neutrals.ScaleInplace((maxInkSum - U) / neutralsSum);
 
-                    DraraLio.SetInPlace(CMYK, neutrals);
+                    HeMe.SetInPlace(CMYK, neutrals);
                     break;
 
                 case SeparMethod.eK_CMYNeugebUCA:
@@ -120,7 +120,7 @@ namespace WelviMex.ProfilerBasic
                     double col = U * (maxInkSum - 1.0) / 3.0;
                     neutralsPlus.AddInplace(UL * satL * col);
 
-                    DraraLio.SetInPlace(CMYK, neutralsPlus);
+                    HeMe.SetInPlace(CMYK, neutralsPlus);
                     break;
                 }
                 case SeparMethod.eK_CMYNeugebUCA166:
@@ -148,7 +148,7 @@ namespace WelviMex.ProfilerBasic
                     double col = U * Math.Min(1.0, (maxInkSum - U) / cmyBlackSum);
                     neutralsPlus.AddInplace(UL * satL * col * cmyBlack);
 
-                    DraraLio.SetInPlace(CMYK, neutralsPlus);
+                    HeMe.SetInPlace(CMYK, neutralsPlus);
 
                     break;
                 }

@@ -84,7 +84,7 @@ namespace WelviMex.ProfilerBasic
 
             // Paint the whole page white first so that any grid cell without a patch prints as
             // white paper.
-            bmp.FillRectangle(DraraLio.NewVect3(1, 1, 1), 0, 0, bmp.Width, bmp.Height);
+            bmp.FillRectangle(HeMe.NewVect3(1, 1, 1), 0, 0, bmp.Width, bmp.Height);
 
             foreach( ChartPatch patch in patches)
             {
@@ -96,7 +96,7 @@ namespace WelviMex.ProfilerBasic
             if (layout != enmChartLayout.eCD)
             {
                 bmp.DrawString(sTitle, 0, 0, titleSize);
-                bmp.DrawString(DraraLio.ShortenPath(fileNameInTitle, maxTitleLength), 0, nRows2, titleSize);
+                bmp.DrawString(HeMe.ShortenPath(fileNameInTitle, maxTitleLength), 0, nRows2, titleSize);
             }
 
             return bmp;
@@ -461,7 +461,7 @@ namespace WelviMex.ProfilerBasic
             {
                 double xStart = 0;
                 double xEnd = 0;
-                if (DraraLio.Intersects(outlineImage, y, ref xStart, ref xEnd))
+                if (HeMe.Intersects(outlineImage, y, ref xStart, ref xEnd))
                 {
                     // create hist
                     for (int x = (int)Math.Ceiling(xStart); x <= (int)Math.Floor(xEnd); x++)
@@ -587,7 +587,7 @@ namespace WelviMex.ProfilerBasic
                     {
                         ChartPatch patch = new ChartPatch(rand.Next());
                         n++;
-                        patch.PrintRGB = DraraLio.NewVect3(i * step, j * step, k * step);
+                        patch.PrintRGB = HeMe.NewVect3(i * step, j * step, k * step);
                         AddPatch(patch);
                     }
                 }

@@ -10,7 +10,7 @@ namespace WelviMex.Basic.Lcms
         /// Native library name passed to DllImport; the same name is used for every entry point in
         /// this class.
         /// </summary>
-        public const string lcmsLib = "liblcms2.2";
+        public const string lcmsLib = "liblcms2.so.2";
         [DllImport(lcmsLib)]
         public static extern IntPtr cmsCreateXYZProfile();
         [DllImport(lcmsLib)]
