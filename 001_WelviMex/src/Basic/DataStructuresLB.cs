@@ -282,7 +282,7 @@ namespace WelviMex.Basic
 			var imgNew  = new NSImage(NsBIR.Size);
 			imgNew.AddRepresentation(obirNew);
 
-			return new LBBitmap(new Bitmap(new BitmapHandler(imgNew)));  // Clone by saving in tip file and loading from memstream is fault-prone
+			return new LBBitmap(new Bitmap(new BitmapHandler(imgNew))) { xDpi = xDpi, yDpi = yDpi };  // Clone by saving in tip file and loading from memstream is fault-prone
 		}
 
 		/// <summary> Create color value from from rgb vector with components in [0,1]  </summary>

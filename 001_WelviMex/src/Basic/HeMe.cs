@@ -295,7 +295,8 @@ namespace WelviMex.Basic
 
         public static void EnsureDirectory(string dirPath)
         {
-            if (!Directory.Exists(dirPath))
+            // A path that cannot be created is left missing; callers check again and fall back.
+            if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
                 Directory.CreateDirectory(dirPath);
         }
 
