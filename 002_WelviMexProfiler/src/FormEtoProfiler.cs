@@ -313,7 +313,7 @@ namespace WelviMex.Profiler
 
             get
             {
-                // ePrinterOutDated has no panel of its own and is shown on the printer page. Any
+                // PrinterSett has no panel of its own and is shown on the printer page. Any
                 // other unmapped value gives eCount, which SelectPage rejects, so the visible page
                 // stays as it is.
                 switch (Vm.WizPage)
@@ -363,7 +363,7 @@ namespace WelviMex.Profiler
         private void EnableDisableControls(PrintConfig.enmStatus status)
         {
             // Each status opens the wizard up to the step after the one still missing. For example
-            // ePrintingMissing allows pages up to eDry, so the user can reach the print page and
+            // PrintFin allows pages up to eDry, so the user can reach the print page and
             // the page right after it. Unknown statuses fall back to the printer page only.
             switch (status)
             {

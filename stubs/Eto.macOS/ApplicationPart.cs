@@ -29,9 +29,11 @@ namespace Eto.Mac
 
         public void Run()
         {
-            UiLoop.Adopt();
-            AppCallback.OnInitialized(App, EventArgs.Empty);
-            UiLoop.Run(() => UiLoop.QuitRequested || (App.MainForm?.Handler as HandlerBag)?.Part is WindowPart main && main.IsClosed, -1);
+            UiLoop.AsUIThread(() =>
+            {
+                AppCallback.OnInitialized(App, EventArgs.Empty);
+                return UiLoop.Run(() => UiLoop.QuitRequested || (App.MainForm?.Handler as HandlerBag)?.Part is WindowPart main && main.IsClosed, -1);
+            });
             UiLoop.QuitRequested = false;
         }
 

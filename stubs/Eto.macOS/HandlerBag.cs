@@ -15,7 +15,7 @@ using Eto.Forms;
 
 namespace Eto.Mac
 {
-    public class HandlerBag : DispatchProxy, IControlObjectSource
+    internal class HandlerBag : DispatchProxy, IControlObjectSource
     {
         static readonly ConcurrentDictionary<(Type, MethodInfo), MethodInfo> partMethods = new ConcurrentDictionary<(Type, MethodInfo), MethodInfo>();
         readonly Dictionary<string, object> values = new Dictionary<string, object>();

@@ -53,8 +53,7 @@ namespace Eto.Mac
             }
             Add<PrintSettings.IHandler>(() => new PrintSettingsHandler());
             // Added last so that the real drawing handlers replace the bags.
-            // TODO(lead): call Eto.Mac.Drawing.DrawingHandlers.AddTo(this) directly once it exists.
-            typeof(Platform).Assembly.GetType("Eto.Mac.Drawing.DrawingHandlers")?.GetMethod("AddTo")?.Invoke(null, new object[] { this });
+            Eto.Mac.Drawing.DrawingHandlers.AddTo(this);
         }
 
         void AddBag<T>(Func<HandlerPart> part) where T : class

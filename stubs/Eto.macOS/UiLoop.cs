@@ -109,24 +109,16 @@ namespace Eto.Mac
                 timers.Remove(ticker);
         }
 
-        /// <summary>Makes the calling thread the UI thread by installing the loop's SynchronizationContext.</summary>
-        internal static void Adopt()
-        {
-            if (SynchronizationContext.Current != context)
-                SynchronizationContext.SetSynchronizationContext(context);
-        }
-
         /// <summary>
         /// Runs queued work and timer ticks until until() is true (without until: until Idle);
-        /// false if timeoutMs (negative: none) passed first.
+        /// false if timeoutMs (negative: none) passed first. Meanwhile the calling thread is the UI
+        /// thread, with the loop's SynchronizationContext installed.
         /// </summary>
         internal static bool Run(Func<bool> until, int timeoutMs)
         {
-            Adopt();
-            pumping++;
-            try
+            var clock = Stopwatch.StartNew();
+            return AsUIThread(() =>
             {
-                var clock = Stopwatch.StartNew();
                 while (true)
                 {
                     if (until != null ? until() : Idle)
@@ -136,28 +128,40 @@ namespace Eto.Mac
                         return false;
                     RunOne((int)Math.Min(left, 100));
                 }
-            }
-            finally
-            {
-                pumping--;
-            }
+            });
         }
 
         /// <summary>Runs the work queued now (Application.RunIteration).</summary>
         internal static void RunIteration()
         {
-            Adopt();
+            int count;
+            lock (gate)
+                count = work.Count;
+            AsUIThread(() =>
+            {
+                for (int i = 0; i < count && RunOne(0); i++) { }
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Runs code as the UI thread: the loop's SynchronizationContext is installed meanwhile, so
+        /// awaits come back to the loop; the previous one is restored after (a test's own awaits
+        /// must not wait for a loop nobody runs).
+        /// </summary>
+        internal static T AsUIThread<T>(Func<T> code)
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
             pumping++;
             try
             {
-                int count;
-                lock (gate)
-                    count = work.Count;
-                for (int i = 0; i < count && RunOne(0); i++) { }
+                return code();
             }
             finally
             {
                 pumping--;
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
 

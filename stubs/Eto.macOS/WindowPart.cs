@@ -34,11 +34,8 @@ namespace Eto.Mac
             Appear();
             if (IsClosed)
                 return;
-            // The user's part: a queued action acts inside the window, else it is closed by its close box.
-            if (StandIn.Take(a => a is Action<Window>) is Action<Window> act)
-                act(Window);
-            else
-                CloseByUser();
+            ActAsUser();
+            // An action that leaves the window open with nothing more to do ends by its close box.
             UiLoop.Run(() => IsClosed || (UiLoop.Idle && CloseByUser()), -1);
         }
 
@@ -48,9 +45,24 @@ namespace Eto.Mac
             Appear();
             if (IsClosed)
                 return Task.CompletedTask;
-            var act = StandIn.Take(a => a is Action<Window>) as Action<Window>;
-            UiLoop.Post(() => { if (act != null) act(Window); else CloseByUser(); });
+            ActAsUser();
             return modal.Task;
+        }
+
+        // The user's part, right after Shown on the UI loop: a queued action acts inside the
+        // window; else the window is closed by its close box.
+        void ActAsUser()
+        {
+            var act = StandIn.Take(a => a is Action<Window>) as Action<Window>;
+            UiLoop.Post(() =>
+            {
+                if (IsClosed)
+                    return;
+                if (act != null)
+                    act(Window);
+                else
+                    CloseByUser();
+            });
         }
 
         public void Close()
@@ -74,8 +86,6 @@ namespace Eto.Mac
 
         void Appear()
         {
-            if (UiLoop.IsUIThread)
-                UiLoop.Adopt();
             IsClosed = false;
             lock (Open)
                 Open.Add(this);
@@ -188,6 +198,9 @@ namespace Eto.Mac
                     break;
                 case ListControl list:
                     line += $" \"{(list.SelectedIndex >= 0 ? list.ItemTextBinding?.GetValue(list.DataStore.ElementAt(list.SelectedIndex)) : "")}\"";
+                    break;
+                case ImageView view:
+                    line += view.Image == null ? " (no image)" : $" {view.Image.Width}x{view.Image.Height}";
                     break;
                 case ProgressBar progress:
                     line += $" {progress.Value}/{progress.MaxValue}";

@@ -14,7 +14,7 @@ namespace Foundation
 
 		NSUserDefaults(JsonObject values) { this.values = values; }
 
-		static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "colymp", "userdefaults.json");
+		static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "colymp", "userdefaults.json");
 
 		public static NSUserDefaults StandardUserDefaults
 		{
