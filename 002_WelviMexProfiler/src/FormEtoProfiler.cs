@@ -717,7 +717,6 @@ namespace WelviMex.Profiler
                                 // nur als command... ist element im toolbar dann funzt dsa disable NICHT
             (sender, e) =>
             {
-                Vm.Save(Vm.FileName);
             };
             cmdSave.Enabled = true;
 

@@ -36,9 +36,10 @@ namespace Eto.Mac
         }
 
         /// <summary>
-        /// Makes the calling thread the UI thread (installs the stand-in SynchronizationContext) and
-        /// runs queued UI work and timer ticks until until() is true, or, without until, until no work
-        /// is left. Returns whether that happened within timeoutMs.
+        /// Makes the calling thread the UI thread (with the stand-in SynchronizationContext installed
+        /// while it pumps) and runs queued UI work and timer ticks until until() is true, or, without
+        /// until, until no work is left (no queued work, no due tick, no async void method started on
+        /// the loop still running). Returns whether that happened within timeoutMs.
         /// </summary>
         public static bool Pump(Func<bool> until = null, int timeoutMs = 10000)
         {

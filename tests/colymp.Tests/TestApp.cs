@@ -53,16 +53,19 @@ namespace colymp.Tests
         public static T Find<T>(Control root, string text) where T : TextControl =>
             Controls(root).OfType<T>().First(c => c.Text == text);
 
-        /// <summary>Clicks a button by its text, then lets the UI loop run what the click started.</summary>
+        /// <summary>Clicks a button by its text on the UI loop and runs the loop until what the click started is done.</summary>
         public static void Click(Control root, string text)
         {
-            Find<Button>(root, text).PerformClick();
+            var button = Find<Button>(root, text);
+            Application.Instance.AsyncInvoke(button.PerformClick);
             StandIn.Pump();
         }
 
         public static void Menu(FormEtoProfiler form, string text)
         {
-            MenuItems(form.Menu.Items).First(m => m.Text == text).PerformClick();
+            var menus = form.Menu.Items.Concat(new MenuItem[] { form.Menu.AboutItem, form.Menu.ApplicationMenu, form.Menu.HelpMenu });
+            var item = MenuItems(menus).First(m => m.Text == text);
+            Application.Instance.AsyncInvoke(item.PerformClick);
             StandIn.Pump();
         }
 
