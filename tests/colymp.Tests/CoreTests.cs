@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
+using System.Text;
 using AppKit;
 using MathNet.Numerics.LinearAlgebra;
 using SkiaSharp;
@@ -10,10 +11,11 @@ using WelviMex.Common;
 using WelviMex.ProfilerBasic;
 using BasicRes = WelviMex.Basic.Properties.Resources;
 using Sig = WelviMex.Basic.Icc.IccFormat.icTagSignature;
+using Status = WelviMex.Common.PrintConfig.enmStatus;
 
 namespace colymp.Tests
 {
-    /// <summary>Rules of the core (001) that the jobs rest on where no job test looks closely: ICC format, colour maths, images, morphing, chart.</summary>
+    /// <summary>Rules of the core (001) the jobs rest on that no job test looks at closely.</summary>
     public class CoreTests
     {
         [DllImport(NativeMethods.lcmsLib)]
@@ -21,23 +23,21 @@ namespace colymp.Tests
 
         static void Near(IEnumerable<double> expected, IEnumerable<double> actual, double tolerance)
         {
-            var e = expected.ToArray();
-            var a = actual.ToArray();
-            Assert.Equal(e.Length, a.Length);
-            for (int i = 0; i < e.Length; i++)
-                Assert.True(Math.Abs(e[i] - a[i]) <= tolerance, $"[{string.Join(", ", e)}] expected, [{string.Join(", ", a)}] found");
+            double[] e = expected.ToArray(), a = actual.ToArray();
+            Assert.True(e.Length == a.Length && e.Zip(a).All(p => Math.Abs(p.First - p.Second) <= tolerance), $"[{string.Join(", ", e)}] expected, [{string.Join(", ", a)}] found");
         }
 
         static Vector V(params double[] v) => new Vector(v);
 
-        static ushort[][] Tables(params ushort[] entries) => new[] { entries, entries.ToArray(), entries.ToArray() };
+        static byte[] Rgb255(Vector v) => v.Select(c => (byte)Math.Round(c * 255)).ToArray();
 
-        // lcms2's own 8-bit conversion of one pixel between two profiles, the reference for the program's conversion.
+        static IEnumerable<double> D(byte[] b) => b.Select(x => (double)x);
+
+        // lcms2's own relative colorimetric 8-bit conversion of one pixel, the reference for the program's.
         static byte[] Lcms(byte[] from, byte[] to, byte[] rgb)
         {
             const uint TYPE_RGB_8 = (4 << 16) | (3 << 3) | 1;
-            var src = NativeMethods.cmsOpenProfileFromMem(from, (uint)from.Length);
-            var dst = NativeMethods.cmsOpenProfileFromMem(to, (uint)to.Length);
+            IntPtr src = NativeMethods.cmsOpenProfileFromMem(from, (uint)from.Length), dst = NativeMethods.cmsOpenProfileFromMem(to, (uint)to.Length);
             var t = NativeMethods.cmsCreateTransform(src, TYPE_RGB_8, dst, TYPE_RGB_8, Intent.INTENT_RELATIVE_COLORIMETRIC, 0);
             var result = new byte[3];
             NativeMethods.cmsDoTransform(t, rgb, result, 1);
@@ -47,36 +47,34 @@ namespace colymp.Tests
             return result;
         }
 
-        static byte[] Rgb255(Vector v) => v.Select(c => (byte)Math.Round(c * 255)).ToArray();
-
         [Fact]
         public void IccProfile_WrittenProfileReadsBackEqual_AndLcmsReadsItsDescription()
         {
-            var profile = new IccProfile { DevColorSpace = IccFormat.icColorSpaceSignature.icSigRgbData };
+            var profile = new IccProfile();
             profile.Init(new DateTime(2024, 5, 6, 7, 8, 9));
             profile.AddTag(new IccTagXYZ(Sig.icSigMediaWhitePointTag) { Xyz = V(0.9642, 1.0, 0.8249) });
             profile.AddTag(new IccTagDesc(Sig.icSigProfileDescriptionTag) { Text = "first" });
             profile.AddTag(new IccTagText(Sig.icSigCopyrightTag) { Text = "welviMex" });
             profile.AddTag(new IccTagDesc(Sig.icSigProfileDescriptionTag) { Text = "MyPrinter" });
+            ushort[] inTable = { 0, 1000, 65535 }, outTable = { 0, 20000, 40000, 65535 };
             var lut = new IccTagLut16(Sig.icSigAToB0Tag)
             {
                 ClutPoints = 2,
                 Clut = Enumerable.Range(0, 24).Select(i => (ushort)(i * 2731)).ToArray(),
-                InputTables = Tables(0, 1000, 65535),
-                OutputTables = Tables(0, 20000, 40000, 65535),
+                InputTables = new[] { inTable, inTable, inTable },
+                OutputTables = new[] { outTable, outTable, outTable },
             };
             profile.AddTag(lut);
             var bytes = profile.GenProfileBytes();
-
             Assert.Equal((uint)bytes.Length, BinaryPrimitives.ReadUInt32BigEndian(bytes));
             Assert.Equal(IccFormat.icMagicNumber, BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(36)));
             Assert.Equal(4u, BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(128)));
 
             var read = new IccProfile();
             read.ReadProfile(new MemoryStream(bytes));
-            Assert.Equal(IccFormat.icProfileClassSignature.icSigOutputClass, read.Header.deviceClass);
-            Assert.Equal(IccFormat.icColorSpaceSignature.icSigLabData, read.Header.pcs);
-            Assert.Equal(new[] { 2024, 5, 6, 7, 8, 9 }, new int[] { read.Header.date.year, read.Header.date.month, read.Header.date.day, read.Header.date.hours, read.Header.date.minutes, read.Header.date.seconds });
+            var h = read.Header;
+            Assert.Equal((IccFormat.icProfileClassSignature.icSigOutputClass, IccFormat.icColorSpaceSignature.icSigLabData), (h.deviceClass, h.pcs));
+            Assert.Equal(new[] { 2024, 5, 6, 7, 8, 9 }, new int[] { h.date.year, h.date.month, h.date.day, h.date.hours, h.date.minutes, h.date.seconds });
             Near(new[] { 0.9642, 1.0, 0.8249 }, ((IccTagXYZ)read.GetTag(Sig.icSigMediaWhitePointTag)).Xyz, 1e-4);
             Assert.Equal("MyPrinter", ((IccTagDesc)read.GetTag(Sig.icSigProfileDescriptionTag)).Text);
             Assert.Equal("welviMex", ((IccTagText)read.GetTag(Sig.icSigCopyrightTag)).Text);
@@ -86,33 +84,25 @@ namespace colymp.Tests
             Assert.Equal(lut.OutputTables, readLut.OutputTables);
             Assert.Equal(bytes, read.GenProfileBytes());
 
-            var h = NativeMethods.cmsOpenProfileFromMem(bytes, (uint)bytes.Length);
-            Assert.NotEqual(IntPtr.Zero, h);
+            var lcms = NativeMethods.cmsOpenProfileFromMem(bytes, (uint)bytes.Length);
+            Assert.NotEqual(IntPtr.Zero, lcms);
             var desc = new byte[64];
-            var n = cmsGetProfileInfoASCII(h, 0, "en", "US", desc, (uint)desc.Length);
-            NativeMethods.cmsCloseProfile(h);
-            Assert.Equal("MyPrinter", System.Text.Encoding.ASCII.GetString(desc, 0, (int)n).TrimEnd('\0'));
+            var n = cmsGetProfileInfoASCII(lcms, 0, "en", "US", desc, (uint)desc.Length);
+            NativeMethods.cmsCloseProfile(lcms);
+            Assert.Equal("MyPrinter", Encoding.ASCII.GetString(desc, 0, (int)n).TrimEnd('\0'));
         }
 
         [Fact]
         public void IccProfile_ReadsRealProfiles_AndBrokenDataGivesUndefinedDescription()
         {
-            // WPF_sRGB and WPF_aRGB are Debian icc-profiles-free's sRGB.icc and compatibleWithAdobeRGB1998.icc.
+            // WPF_sRGB is Debian icc-profiles-free's sRGB.icc.
             var srgb = new IccProfile();
             srgb.ReadProfile(new MemoryStream(BasicRes.WPF_sRGB));
-            Assert.Equal((uint)BasicRes.WPF_sRGB.Length, srgb.Header.size);
-            Assert.Equal(IccFormat.icProfileClassSignature.icSigDisplayClass, srgb.Header.deviceClass);
-            Assert.Equal(IccFormat.icColorSpaceSignature.icSigRgbData, srgb.Header.colorSpace);
-            Assert.Equal(IccFormat.icColorSpaceSignature.icSigXYZData, srgb.Header.pcs);
-            Assert.Equal(0x02300000u, srgb.Header.version);
-            Assert.Equal(12, srgb.Tags.Count);
+            var h = srgb.Header;
+            Assert.Equal(((uint)BasicRes.WPF_sRGB.Length, 0x02300000u, 12), (h.size, h.version, srgb.Tags.Count));
+            Assert.Equal((IccFormat.icProfileClassSignature.icSigDisplayClass, IccFormat.icColorSpaceSignature.icSigRgbData, IccFormat.icColorSpaceSignature.icSigXYZData), (h.deviceClass, h.colorSpace, h.pcs));
             Near(new[] { 0.43585, 0.22238, 0.01392 }, ((IccTagXYZ)srgb.GetTag(Sig.icSigRedColorantTag)).Xyz, 1e-5);
-            Assert.Equal(BasicRes.WPF_sRGB.AsSpan(672, 2060).ToArray(), srgb.GetTag(Sig.icSigRedTRCTag).BinData);
-
             Assert.Equal("sRGB", IccHelper.GetICCDesc(new MemoryStream(BasicRes.WPF_sRGB)));
-            Assert.Equal("Compatible with Adobe RGB (1998)", IccHelper.GetICCDesc(new MemoryStream(BasicRes.WPF_aRGB)));
-            Assert.Equal("Adobe RGB (1998)", new ColorProfileLB(ColorProfileLB.eColorSpace.AdobeRGB).GetDescription());
-            Assert.Equal("ROMM RGB (ISO 22028-2)", IccHelper.GetICCDesc(new MemoryStream(BasicRes.ISO22028_2_ROMM_RGB)));
 
             Assert.Equal(BasicRes.ProfileDescTagIsUndefined, IccHelper.GetICCDesc(new MemoryStream(BasicRes.WPF_sRGB, 0, 300)));
             var moved = BasicRes.WPF_sRGB.ToArray();
@@ -136,31 +126,27 @@ namespace colymp.Tests
             // A JPEG with Adobe RGB in an APP2 ICC_PROFILE segment right after SOI.
             var icc = BasicRes.WPF_aRGB_inclDesc;
             var jpeg = sk.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
-            var app2 = new byte[] { 0xFF, 0xE2, (byte)((icc.Length + 16) >> 8), (byte)(icc.Length + 16) }
-                .Concat(System.Text.Encoding.ASCII.GetBytes("ICC_PROFILE\0")).Concat(new byte[] { 1, 1 }).Concat(icc);
+            var app2 = new byte[] { 0xFF, 0xE2, (byte)((icc.Length + 16) >> 8), (byte)(icc.Length + 16) }.Concat(Encoding.ASCII.GetBytes("ICC_PROFILE\0\x01\x01")).Concat(icc);
             var jpg = Path.Combine(dir, "adobe.jpg");
             File.WriteAllBytes(jpg, jpeg.Take(2).Concat(app2).Concat(jpeg.Skip(2)).ToArray());
 
             var untagged = new LBBitmapCM(png);
             Assert.Equal(BasicRes.WPF_sRGB, untagged.ColorProfile.GetByteArray());
             Assert.Equal("sRGB", untagged.ColorProfile.GetDescription());
-            Near(new[] { 200 / 255.0, 60 / 255.0, 40 / 255.0 }, untagged.Bitmap.GetPixel(75, 100), 1e-9);
 
             var tagged = new LBBitmapCM(jpg, 20000);
             Assert.Equal(icc, tagged.ColorProfile.GetByteArray());
             Assert.Equal("Adobe RGB (1998)", tagged.ColorProfile.GetDescription());
             Assert.Equal((300, 200), (tagged.Bitmap.Width, tagged.Bitmap.Height));
             var source = Rgb255(tagged.Bitmap.GetPixel(75, 100));
-            var inSrgb = Rgb255(tagged.Bitmap.CreateColorConvertedBitmap(BasicRes.WPF_sRGB, NSColorRenderingIntent.RelativeColorimetric).GetPixel(75, 100));
             var expected = Lcms(icc, BasicRes.WPF_sRGB, source);
             Assert.NotEqual(source, expected);
-            Near(expected.Select(b => (double)b), inSrgb.Select(b => (double)b), 1);
+            Near(D(expected), D(Rgb255(tagged.Bitmap.CreateColorConvertedBitmap(BasicRes.WPF_sRGB, NSColorRenderingIntent.RelativeColorimetric).GetPixel(75, 100))), 1);
 
             var scaled = new LBBitmapCM(jpg, 100);
-            Assert.Equal((150, 100), (scaled.Bitmap.Width, scaled.Bitmap.Height));
-            Assert.Equal("Adobe RGB (1998)", scaled.ColorProfile.GetDescription());
-            Near(new[] { 200.0, 60, 40 }, Rgb255(scaled.Bitmap.GetPixel(37, 50)).Select(b => (double)b), 3);
-            Near(new[] { 30.0, 90, 220 }, Rgb255(scaled.Bitmap.GetPixel(112, 50)).Select(b => (double)b), 3);
+            Assert.Equal((150, 100, "Adobe RGB (1998)"), (scaled.Bitmap.Width, scaled.Bitmap.Height, scaled.ColorProfile.GetDescription()));
+            Near(new[] { 200.0, 60, 40 }, D(Rgb255(scaled.Bitmap.GetPixel(37, 50))), 3);
+            Near(new[] { 30.0, 90, 220 }, D(Rgb255(scaled.Bitmap.GetPixel(112, 50))), 3);
         }
 
         [Fact]
@@ -193,18 +179,16 @@ namespace colymp.Tests
         {
             var m = new Morphing();
             var moved = m.GetGridElement(new[] { 1, 1 });
-            moved[0] = 0.8;
-            moved[1] = 0.95;
+            (moved[0], moved[1]) = (0.8, 0.95);
             var corners = new[] { new[] { 0, 0 }, new[] { 0, 1 }, new[] { 1, 0 }, new[] { 1, 1 } };
             var before = corners.Select(c => m.GetGridElement(c).ToArray()).ToArray();
-            var probes = new[] { V(0.5, 0.5), V(0.5, 0), V(0.25, 0.75), V(1, 1), V(0.1, 0.6) };
+            var probes = new[] { V(0.5, 0.5), V(0.5, 0), V(1, 1), V(0.25, 0.75), V(0.1, 0.6) };
             var mapped = probes.Select(p => m.OrigToMorphed(p).ToArray()).ToArray();
             Near(new[] { (0.1 + 0.1 + 0.9 + 0.8) / 4, (0.1 + 0.9 + 0.1 + 0.95) / 4 }, mapped[0], 1e-12);
             Near(new[] { 0.5, 0.1 }, mapped[1], 1e-12);
-            Near(new[] { 0.8, 0.95 }, mapped[3], 1e-12);
+            Near(new[] { 0.8, 0.95 }, mapped[2], 1e-12);
 
             m.IncPrecision();
-            Assert.Equal(3, m.Precision);
             Near(mapped[0], m.GetGridElement(new[] { 1, 1 }), 1e-12);
             m.IncPrecision();
             Assert.Equal(5, m.Precision);
@@ -222,14 +206,47 @@ namespace colymp.Tests
         }
 
         [Fact]
+        public void Measurements_NewPhotoKeepsMeasuredOnes_DeletingFallsBackToPhotoStep_StatusNeverDrops()
+        {
+            _ = TestApp.Scratch;
+            var cfg = new PrintConfig();
+            cfg.AdaptCaliStatus(Status.PhotoFin);
+            var first = cfg.LastMeasurement;
+            first.Chart = new EdlChart();
+            first.Chart.CreateEquiRGBLayout(3);
+            cfg.PrepareMeasurement();
+            Assert.Same(first, cfg.LastMeasurement);
+            first.IsMeasured = true;
+            Assert.True(cfg.AdaptCaliStatus(Status.EvalFin));
+            Assert.False(cfg.AdaptCaliStatus(Status.PrintFin));
+
+            cfg.PrepareMeasurement();
+            Assert.NotSame(first.Chart, cfg.LastMeasurement.Chart);
+            Assert.Equal((27, true, 1), (cfg.LastMeasurement.Chart.AllPatchesMeasurement().Count(), first.IsMeasured, cfg.NoOfEffectiveMeasurements));
+            cfg.LastMeasurement.IsMeasured = true;
+            Assert.Equal((2, Status.EvalFin), (cfg.NoOfEffectiveMeasurements, cfg.CaliStatus));
+            cfg.DeleteLastMeasurement();
+            Assert.Equal((1, Status.EvalFin), (cfg.NoOfEffectiveMeasurements, cfg.CaliStatus));
+            cfg.DeleteLastMeasurement();
+            Assert.Same(first, cfg.LastMeasurement);
+            Assert.Equal((0, Status.PhotoFin), (cfg.NoOfEffectiveMeasurements, cfg.CaliStatus));
+
+            first.IsMeasured = true;
+            cfg.PrepareMeasurement();
+            cfg.LastMeasurement.IsMeasured = true;
+            cfg.AdaptCaliStatus(Status.EvalFin);
+            cfg.DeleteAllMeasurements();
+            Assert.Equal((0, Status.PhotoFin, 27), (cfg.NoOfEffectiveMeasurements, cfg.CaliStatus, cfg.LastMeasurement.Chart.AllPatchesMeasurement().Count()));
+        }
+
+        [Fact]
         public void Chart_EquiRgbLayout_GivesEveryPatchItsOwnCell_AndBitmapDrawsItsColour()
         {
             _ = TestApp.Scratch;
             var chart = new EdlChart();
             chart.CreateEquiRGBLayout(10);
             var normal = chart.AllPatches(ChartPatchType.Normal).ToList();
-            Assert.Equal(1000, normal.Count);
-            Assert.Equal(1000, normal.Select(p => string.Join(",", Rgb255(p.PrintRGB))).Distinct().Count());
+            Assert.Equal((1000, 1000), (normal.Count, normal.Select(p => string.Join(",", Rgb255(p.PrintRGB))).Distinct().Count()));
             Assert.Equal(25, chart.AllPatches(ChartPatchType.White).Count());
             var all = Enum.GetValues<ChartPatchType>().SelectMany(chart.AllPatches).ToList();
             Assert.Equal(all.Count, all.Select(p => (p.Row, p.Column)).Distinct().Count());

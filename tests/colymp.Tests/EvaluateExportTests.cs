@@ -10,63 +10,78 @@ using WelviMex.Common;
 using WelviMex.Profiler;
 using Xunit.Abstractions;
 using static colymp.Tests.TestApp;
+using static WelviMex.Common.PrintConfig;
+using BasicRes = WelviMex.Basic.Properties.Resources;
 
 namespace colymp.Tests
 {
-    /// <summary>Jobs J7 (evaluate: photo, morphing, measurement, ICC profile) and J8 (export page).</summary>
+    /// <summary>Jobs J7 (evaluate: chart photo, morphing, measurement, ICC profile) and J8 (export page).</summary>
     public class EvaluateExportTests
     {
         readonly ITestOutputHelper output;
         public EvaluateExportTests(ITestOutputHelper output) => this.output = output;
 
+        // The "printer": black lifted, paper slightly yellow, blue weak in the mid-tones.
         static double Tint(int c, double x) => 0.10 + (c == 0 ? 0.88 * x : c == 1 ? 0.86 * x : 0.78 * Math.Pow(x, 1.5));
 
-        class Measured { public FormEtoProfiler Form; public byte[] Icc; public string Pcf, Plain; public long Ms; public string Count; }
+        class Measured { public FormEtoProfiler Form; public byte[] Icc; public string Pcf, Plain; public long Ms; }
 
+        // The one generated profile (about 30 s): the tinted chart photo measured from the evaluate page, saved as MyPrinter.pcf.
         static readonly Lazy<Measured> tinted = new Lazy<Measured>(() =>
         {
-            var form = OpenMainWindow();
+            var form = OpenAtEval();
             form.Vm.FileName = Path.Combine(Scratch, "MyPrinter.pcf");
-            form.Vm.AdaptStatus(PrintConfig.enmStatus.PhotoFin);
-            for (int i = 0; i < 5; i++) Next(form);
-            var m = new Measured { Form = form, Plain = Photo(form, "plain.png", (c, x) => x) };
+            var m = new Measured { Form = form, Pcf = form.Vm.FileName, Plain = Photo(form, "plain.png", (c, x) => x) };
             var photo = Photo(form, "tinted.png", Tint);
             var sw = Stopwatch.StartNew();
-            Measure(form, Resources.Btn_MeasureInEval, photo, "1");
+            StandIn.Answer(photo);
+            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCalc)));
+            Click(form, Resources.Btn_MeasureInEval);
+            Assert.True(StandIn.Pump(() => Count(form) == "1", 300000), "no measurement");
             m.Ms = sw.ElapsedMilliseconds;
-            m.Pcf = Path.Combine(Scratch, "MyPrinter.pcf");
             form.Vm.Save(m.Pcf);
             m.Icc = ((PrintConfig)EdlMRUDoc.Load(m.Pcf)).IccProfileData;
-            m.Count = Count(form);
             return m;
         });
 
+        static FormEtoProfiler OpenAtEval()
+        {
+            var form = OpenMainWindow();
+            form.Vm.AdaptStatus(enmStatus.PhotoFin);
+            for (int i = 0; i < 5; i++) Next(form);
+            return form;
+        }
+
+        static FormEtoProfiler OpenDocument(string pcf)
+        {
+            var form = OpenMainWindow();
+            StandIn.Answer(pcf);
+            Menu(form, Resources.Menu_Open);
+            return form;
+        }
+
+        static string Png(string name, int w, int h, Action<SKCanvas> draw)
+        {
+            using var bitmap = new SKBitmap(w, h);
+            using (var canvas = new SKCanvas(bitmap)) draw(canvas);
+            File.WriteAllBytes(Path.Combine(Scratch, name), bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            return Path.Combine(Scratch, name);
+        }
+
+        // The chart as printed (title band is 75 px), padded so that its patch area's corners sit on the default grid (0.1/0.9).
         static string Photo(FormEtoProfiler form, string name, Func<int, double, double> tint)
         {
             var chart = form.Vm.Bitmap.NsBIR.Bitmap;
             int w = chart.Width, h = chart.Height - 75;
-            using var photo = new SKBitmap(w * 5 / 4, h * 5 / 4);
-            using (var canvas = new SKCanvas(photo))
-            using (var paint = new SKPaint())
-            {
-                var t = Enumerable.Range(0, 3).Select(c => Enumerable.Range(0, 256).Select(v => (byte)Math.Round(255 * tint(c, v / 255.0))).ToArray()).ToArray();
-                paint.ColorFilter = SKColorFilter.CreateTable(Enumerable.Range(0, 256).Select(v => (byte)v).ToArray(), t[0], t[1], t[2]);
-                canvas.Clear(SKColors.White);
-                canvas.DrawRect(0, 0, photo.Width, photo.Height, paint);
-                canvas.DrawBitmap(chart, w / 8, h / 8 - 75, paint);
-            }
-            var file = Path.Combine(Scratch, name);
-            using (var data = photo.Encode(SKEncodedImageFormat.Png, 100))
-                File.WriteAllBytes(file, data.ToArray());
-            return file;
+            var t = Enumerable.Range(0, 4).Select(c => Enumerable.Range(0, 256).Select(v => (byte)(c == 3 ? v : Math.Round(255 * tint(c, v / 255.0)))).ToArray()).ToArray();
+            using var paint = new SKPaint { ColorFilter = SKColorFilter.CreateTable(t[3], t[0], t[1], t[2]) };
+            return Png(name, w * 5 / 4, h * 5 / 4, c => { c.DrawRect(0, 0, w * 2, h * 2, paint); c.DrawBitmap(chart, w / 8, h / 8 - 75, paint); });
         }
 
-        static void Measure(FormEtoProfiler form, string button, string photo, string count)
+        static void CloseUnsaved(FormEtoProfiler form)
         {
-            StandIn.Answer(photo);
-            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCalc)));
-            Click(form, button);
-            Assert.True(StandIn.Pump(() => Count(form) == count, 600000), "no measurement");
+            StandIn.Answer(DialogResult.No);
+            form.Close();
         }
 
         static string Count(Control form)
@@ -75,46 +90,183 @@ namespace colymp.Tests
             return labels[labels.FindIndex(l => l.Text == Resources.Lab_NoMeasurements) + 1].Text;
         }
 
-        static Vector Lab(Vector xyz, Vector white) => new ColorCalcLab(white).XyzToLab(xyz);
-        static Vector Expected(Vector rgb) => ColorCalc.SrgbToXYZ(HeMe.NewVect3(Q(Tint(0, rgb[0])), Q(Tint(1, rgb[1])), Q(Tint(2, rgb[2]))));
-        static double Q(double x) => Math.Round(255 * x) / 255;
+        static bool[] EvalButtons(FormEtoProfiler form) => new[] { Resources.Btn_MeasureInEval, Resources.Btn_Measure2InEval,
+            Resources.Btn_DeleteInEval, Resources.Btn_DeleteAllInEval }.Select(b => IsEnabled(form, b)).ToArray();
 
-        static double[] Lcms(byte[] icc, double[] input, bool toDevice)
+        static Vector Lab(Vector xyz, Vector white) => new ColorCalcLab(white).XyzToLab(xyz);
+        static double Q(double x) => Math.Round(255 * x) / 255;
+        static Vector PhotoXyz(Vector rgb) => ColorCalc.SrgbToXYZ(HeMe.NewVect3(Q(Tint(0, rgb[0])), Q(Tint(1, rgb[1])), Q(Tint(2, rgb[2]))));
+
+        // Device RGB -> PCS XYZ (A2B1) or back (B2A1) with lcms2, relative colorimetric.
+        static double[][] Lcms(byte[] icc, IEnumerable<Vector> input, bool toDevice)
         {
-            var prof = NativeMethods.cmsOpenProfileFromMem(icc, (uint)icc.Length);
+            IntPtr prof = NativeMethods.cmsOpenProfileFromMem(icc, (uint)icc.Length), xyz = NativeMethods.cmsCreateXYZProfile();
             Assert.NotEqual(IntPtr.Zero, prof);
-            var xyz = NativeMethods.cmsCreateXYZProfile();
-            var t = toDevice ? NativeMethods.cmsCreateTransform(xyz, Format.TYPE_XYZ_DBL, prof, Format.TYPE_RGB_DBL, Intent.INTENT_RELATIVE_COLORIMETRIC, 0)
-                             : NativeMethods.cmsCreateTransform(prof, Format.TYPE_RGB_DBL, xyz, Format.TYPE_XYZ_DBL, Intent.INTENT_RELATIVE_COLORIMETRIC, 0);
+            var t = NativeMethods.cmsCreateTransform(toDevice ? xyz : prof, toDevice ? Format.TYPE_XYZ_DBL : Format.TYPE_RGB_DBL,
+                toDevice ? prof : xyz, toDevice ? Format.TYPE_RGB_DBL : Format.TYPE_XYZ_DBL, Intent.INTENT_RELATIVE_COLORIMETRIC, 0);
             Assert.NotEqual(IntPtr.Zero, t);
-            var result = new double[input.Length];
-            NativeMethods.cmsDoTransform(t, input, result, (uint)input.Length / 3);
+            var values = input.SelectMany(v => (double[])v).ToArray();
+            var result = new double[values.Length];
+            NativeMethods.cmsDoTransform(t, values, result, (uint)values.Length / 3);
             NativeMethods.cmsDeleteTransform(t);
             NativeMethods.cmsCloseProfile(xyz);
             NativeMethods.cmsCloseProfile(prof);
-            return result;
+            return result.Chunk(3).ToArray();
         }
 
         [Fact]
         public void Evaluate_TintedChartPhoto_GivesProfileThatReproducesIt()
         {
             var m = tinted.Value;
-            output.WriteLine($"profile in {m.Ms} ms");
-            var grid = Enumerable.Range(0, 1000).Select(i => HeMe.NewVect3(i / 100 / 9.0, i / 10 % 10 / 9.0, i % 10 / 9.0)).ToList();
+            output.WriteLine($"measurement and profile: {m.Ms} ms");
+            var p = new IccProfile();
+            p.ReadProfile(new MemoryStream(m.Icc));
+            Assert.Equal("MyPrinter", ((IccTagDesc)p.GetTag(IccFormat.icTagSignature.icSigProfileDescriptionTag)).Text);
+            foreach (var tag in new[] { "AToB0", "AToB1", "AToB2", "BToA0", "BToA1", "BToA2", "Gamut", "Copyright" })
+                Assert.NotNull(p.GetTag(Enum.Parse<IccFormat.icTagSignature>("icSig" + tag + "Tag")));
+            var white = PhotoXyz(HeMe.NewVect3(1, 1, 1));
+            Assert.True((((IccTagXYZ)p.GetTag(IccFormat.icTagSignature.icSigMediaWhitePointTag)).Xyz - white).Norm() < 0.005);
+
+            var patches = Enumerable.Range(0, 1000).Select(i => HeMe.NewVect3(i / 100 / 9.0, i / 10 % 10 / 9.0, i % 10 / 9.0)).ToList();
             var d50 = new WhitePoint(WhitePoint.WPType.D50White).Xyz;
-            var white = Expected(HeMe.NewVect3(1, 1, 1));
-            var xyz = Lcms(m.Icc, grid.SelectMany(v => (double[])v).ToArray(), false);
-            var dE = grid.Select((v, i) => (Lab(new Vector(xyz.Skip(3 * i).Take(3).ToArray()), d50) - Lab(Expected(v), white)).Norm()).ToList();
-            output.WriteLine($"dE mean {dE.Average()} max {dE.Max()} at {grid[dE.IndexOf(dE.Max())]}");
-            var expXyz = grid.SelectMany(v => (double[])(Lab(Expected(v), white) is var l ? new ColorCalcLab(d50).LabToXyz(l) : null)).ToArray();
-            var dev = Lcms(m.Icc, expXyz, true);
-            var dd = grid.Select((v, i) => (new Vector(dev.Skip(3 * i).Take(3).ToArray()) - v).Norm()).ToList();
-            output.WriteLine($"dev mean {dd.Average()} max {dd.Max()} at {grid[dd.IndexOf(dd.Max())]}");
-            var p = new IccProfile(); p.ReadProfile(new MemoryStream(m.Icc));
-            foreach (var t in p.Tags) output.WriteLine(t.SigTagName + " " + t.GetType().Name + (t is IccTagDesc d ? d.Text : t is IccTagXYZ x ? x.Xyz.ToString() : ""));
-            output.WriteLine("white " + white);
-            output.WriteLine(m.Form.Vm.Description);
-            foreach (var l in StandIn.Log) output.WriteLine(l);
+            var measured = patches.Select(v => Lab(PhotoXyz(v), white)).ToList();
+            var dE = Lcms(m.Icc, patches, false).Select((xyz, i) => (Lab(new Vector(xyz), d50) - measured[i]).Norm()).ToList();
+            var back = Lcms(m.Icc, measured.Select(lab => new ColorCalcLab(d50).LabToXyz(lab)), true).Select((d, i) => (new Vector(d) - patches[i]).Norm()).ToList();
+            output.WriteLine($"A2B1 dE mean {dE.Average():F2} max {dE.Max():F2}; B2A1 device error mean {back.Average():F3}");
+            Assert.True(dE.Average() < 1 && dE.Max() < 3);
+            Assert.True(back.Average() < 0.05);
+
+            Assert.Contains(BasicRes.MeasurementAcq, m.Form.Vm.Description);
+            Assert.Matches(@"tinted\.png sRGB" + BasicRes.GamutVolume + @"\d+\.\d\d %sRGB", m.Form.Vm.Description);
+            Assert.Equal(enmStatus.EvalFin, m.Form.Vm.Status);
+            Assert.Equal(new[] { false, true, false, true }, EvalButtons(m.Form));
+            Assert.True(IsEnabled(m.Form, Resources.Btn_MainNext));
+        }
+
+        [Fact]
+        public void Evaluate_CancelledMorphingOrUnreadableImage_ChangesNothing()
+        {
+            var plain = tinted.Value.Plain;
+            var form = OpenAtEval();
+            StandIn.Answer(plain);
+            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCancel)));
+            Click(form, Resources.Btn_MeasureInEval);
+            foreach (var name in new[] { "broken.png", "broken.cr2" })
+            {
+                File.WriteAllText(Path.Combine(Scratch, name), "not an image");
+                StandIn.Answer(Path.Combine(Scratch, name));
+                Click(form, Resources.Btn_MeasureInEval);
+            }
+            Assert.Single(StandIn.Log, l => l.Contains("(FormEtoMorphing)"));
+            Assert.DoesNotContain(StandIn.Log, l => l.Contains("(FormEtoProgress)"));
+            Assert.Equal(2, StandIn.Log.Count(l => l.StartsWith("message box") && l.Contains(Resources.Error_UnableToOpenImageFile)));
+            Assert.Equal("0", Count(form));
+            Assert.False(form.Vm.HasICCData);
+            Assert.Equal(enmStatus.PhotoFin, form.Vm.Status);
+            Assert.Equal(new[] { true, false, false, false }, EvalButtons(form));
+            CloseUnsaved(form);
+        }
+
+        [Fact]
+        public void Evaluate_DeleteLastAndDeleteAll_FollowPrintConfig()
+        {
+            var doc = (PrintConfig)EdlMRUDoc.Load(tinted.Value.Pcf);
+            doc.PrepareMeasurement();
+            doc.LastMeasurement.IsMeasured = true;
+            var two = Path.Combine(Scratch, "Two.pcf");
+            doc.Save(two);
+            var form = OpenDocument(two);
+            Assert.Equal("2", Count(form));
+            Assert.Equal(new[] { false, true, true, true }, EvalButtons(form));
+
+            StandIn.Answer(tinted.Value.Plain);
+            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCancel)));
+            Click(form, Resources.Btn_Measure2InEval);
+            Assert.Equal("2", Count(form));
+            Click(form, Resources.Btn_DeleteInEval);
+            Assert.Equal("1", Count(form));
+            Assert.Equal(new[] { false, true, false, true }, EvalButtons(form));
+            Assert.Equal(enmStatus.EvalFin, form.Vm.Status);
+
+            Click(form, Resources.Btn_DeleteAllInEval);
+            Assert.Equal("0", Count(form));
+            Assert.Equal(new[] { true, false, false, false }, EvalButtons(form));
+            Assert.Equal(enmStatus.PhotoFin, form.Vm.Status);
+            Assert.False(IsEnabled(form, Resources.Btn_MainNext));
+            CloseUnsaved(form);
+        }
+
+        [Fact]
+        public void Export_SamplePreviewsPrintAndTiff_FollowTheProfile()
+        {
+            var form = OpenDocument(tinted.Value.Pcf);
+            Next(form);
+            var pic = Controls(Controls(form).OfType<PanelExport>().Single()).OfType<ImageView>().Single();
+            Assert.NotNull(pic.Image);
+            StandIn.Answer(Png("greys.png", 48, 16, c => { for (int i = 0; i < 3; i++) c.DrawRect(16 * i, 0, 16, 16, new SKPaint { Color = new SKColor((byte)(64 * i + 64), (byte)(64 * i + 64), (byte)(64 * i + 64)) }); }));
+            Click(form, Resources.Btn_ImgLoad);
+            var vm = form.Vm;
+            Vector[] Px(LBBitmap b) => Enumerable.Range(0, 3).Select(i => b.GetPixel(8 + 16 * i, 8)).ToArray();
+            var (orig, noCC, print) = (Px(vm.ImgSample), Px(vm.ImgSampleNoCC), Px(vm.ImgSamplePrint));
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal(64 * (i + 1) / 255.0, orig[i][2], 3);
+                Assert.True(noCC[i][2] - noCC[i][0] < -0.05, "the uncorrected print shows the printer's weak blue");
+                Assert.True(print[i][2] - print[i][0] > 0.05, "the corrected print adds blue");
+            }
+            var rb = Controls(form).OfType<EnumRadioButtonList<enmRendIntent>>().Single();
+            var cc = new Dictionary<enmRendIntent, Vector[]>();
+            foreach (var intent in new[] { enmRendIntent.eINTENT_PERCEPTUAL, enmRendIntent.eINTENT_ABSOLUTE_COLORIMETRIC, enmRendIntent.eINTENT_RELATIVE_COLORIMETRIC })
+            {
+                rb.SelectedValue = intent;
+                StandIn.Pump();
+                Assert.Same(vm.ImgSampleCC.NativeBitmap, pic.Image);
+                cc[intent] = Px(vm.ImgSampleCC);
+                Assert.Equal(noCC.Select(v => (double[])v), Px(vm.ImgSampleNoCC).Select(v => (double[])v));
+            }
+            var rel = cc[enmRendIntent.eINTENT_RELATIVE_COLORIMETRIC];
+            double Diff(Vector[] a) => a.Zip(rel, (x, y) => (x - y).Norm()).Max();
+            Assert.All(rel, v => Assert.True(Math.Abs(v[2] - v[0]) < 0.02, "the corrected preview is neutral"));
+            Assert.True(Diff(cc[enmRendIntent.eINTENT_PERCEPTUAL]) > 0.01 && Diff(cc[enmRendIntent.eINTENT_ABSOLUTE_COLORIMETRIC]) > 0.03);
+
+            StandIn.Answer(DialogResult.Ok);
+            Click(form, Resources.Btn_ImgPrint);
+            var page = SKBitmap.Decode(StandIn.Log.Last(l => l.StartsWith("print: ")).Substring(7));
+            var centre = page.GetPixel(page.Width / 2, page.Height / 2);
+            Assert.True(Math.Abs(centre.Blue / 255.0 - Px(vm.ImgSamplePrint)[1][2]) < 0.01 && Math.Abs(centre.Red / 255.0 - Px(vm.ImgSamplePrint)[1][0]) < 0.01);
+            var tiff = Path.Combine(Scratch, "greys-print.tif");
+            StandIn.Answer(tiff);
+            Click(form, Resources.Btn_ImgExport);
+            LBBitmap saved = new LBBitmap(File.OpenRead(tiff), false), expected = vm.ImgSamplePrint;
+            Assert.Equal((48, 16), (saved.Width, saved.Height));
+            for (int x = 0; x < 48; x++) for (int y = 0; y < 16; y++) Assert.Equal((double[])expected.GetPixel(x, y), (double[])saved.GetPixel(x, y));
+            Assert.DoesNotContain(StandIn.Log, l => l.StartsWith("message box"));
+            CloseUnsaved(form);
+        }
+
+        [Fact]
+        public void Export_IccProfile_RefusedInDemo_PrintConfigWritesItNamedByFile()
+        {
+            var form = OpenDocument(tinted.Value.Pcf);
+            Next(form);
+            var refused = Path.Combine(Scratch, "Refused.icc");
+            StandIn.Answer(refused);
+            Click(form, Resources.Btn_IccExport);
+            Menu(form, Resources.Menu_ICC_Export);
+            Assert.Equal(2, StandIn.Log.Count(l => l.StartsWith("message box") && l.Contains(Resources.Lab_DemoVersion)));
+            Assert.DoesNotContain(StandIn.Log, l => l.StartsWith("SaveFileDialog"));
+            Assert.False(File.Exists(refused));
+            CloseUnsaved(form);
+
+            var doc = (PrintConfig)EdlMRUDoc.Load(tinted.Value.Pcf);
+            var file = Path.Combine(Scratch, "Studio Printer.icc");
+            doc.ExportICCFile(file);
+            Assert.Equal(file, doc.FileNameICCImpex);
+            var p = new IccProfile();
+            p.ReadProfile(file);
+            Assert.Equal("Studio Printer", ((IccTagDesc)p.GetTag(IccFormat.icTagSignature.icSigProfileDescriptionTag)).Text);
+            var rgb = new[] { HeMe.NewVect3(1, 1, 1), HeMe.NewVect3(0.2, 0.5, 0.8) };
+            Assert.Equal(Lcms(tinted.Value.Icc, rgb, false), Lcms(File.ReadAllBytes(file), rgb, false));
         }
     }
 }
