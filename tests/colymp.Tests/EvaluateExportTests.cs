@@ -26,7 +26,7 @@ namespace colymp.Tests
 
         class Measured { public FormEtoProfiler Form; public byte[] Icc; public string Pcf, Plain; public long Ms; }
 
-        // The one generated profile (about 30 s): the tinted chart photo measured from the evaluate page, saved as MyPrinter.pcf.
+        // The one generated profile (20-50 s): the tinted chart photo measured from the evaluate page, saved as MyPrinter.pcf.
         static readonly Lazy<Measured> tinted = new Lazy<Measured>(() =>
         {
             var form = OpenAtEval();
@@ -35,7 +35,7 @@ namespace colymp.Tests
             var photo = Photo(form, "tinted.png", Tint);
             var sw = Stopwatch.StartNew();
             StandIn.Answer(photo);
-            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCalc)));
+            StandIn.Answer((Action<Window>)(w => Find<Button>(w, Resources.Btn_MorphCalc).PerformClick()));
             Click(form, Resources.Btn_MeasureInEval);
             Assert.True(StandIn.Pump(() => Count(form) == "1", 300000), "no measurement");
             m.Ms = sw.ElapsedMilliseconds;
@@ -141,6 +141,7 @@ namespace colymp.Tests
             Assert.Equal(enmStatus.EvalFin, m.Form.Vm.Status);
             Assert.Equal(new[] { false, true, false, true }, EvalButtons(m.Form));
             Assert.True(IsEnabled(m.Form, Resources.Btn_MainNext));
+            CloseUnsaved(m.Form);
         }
 
         [Fact]
@@ -149,7 +150,7 @@ namespace colymp.Tests
             var plain = tinted.Value.Plain;
             var form = OpenAtEval();
             StandIn.Answer(plain);
-            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCancel)));
+            StandIn.Answer((Action<Window>)(w => Find<Button>(w, Resources.Btn_MorphCancel).PerformClick()));
             Click(form, Resources.Btn_MeasureInEval);
             foreach (var name in new[] { "broken.png", "broken.cr2" })
             {
@@ -180,7 +181,7 @@ namespace colymp.Tests
             Assert.Equal(new[] { false, true, true, true }, EvalButtons(form));
 
             StandIn.Answer(tinted.Value.Plain);
-            StandIn.Answer((Action<Window>)(w => Click(w, Resources.Btn_MorphCancel)));
+            StandIn.Answer((Action<Window>)(w => Find<Button>(w, Resources.Btn_MorphCancel).PerformClick()));
             Click(form, Resources.Btn_Measure2InEval);
             Assert.Equal("2", Count(form));
             Click(form, Resources.Btn_DeleteInEval);
