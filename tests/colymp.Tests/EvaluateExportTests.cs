@@ -29,8 +29,7 @@ namespace colymp.Tests
         // The one generated profile (20-50 s): the tinted chart photo measured from the evaluate page, saved as MyPrinter.pcf.
         static readonly Lazy<Measured> tinted = new Lazy<Measured>(() =>
         {
-            var form = OpenAtEval();
-            form.Vm.FileName = Path.Combine(Scratch, "MyPrinter.pcf");
+            var form = WalkToEval(Path.Combine(Scratch, "MyPrinter.pcf"));
             var m = new Measured { Form = form, Pcf = form.Vm.FileName, Plain = Photo(form, "plain.png", (c, x) => x) };
             var photo = Photo(form, "tinted.png", Tint);
             var sw = Stopwatch.StartNew();
@@ -49,6 +48,26 @@ namespace colymp.Tests
             var form = OpenMainWindow();
             form.Vm.AdaptStatus(enmStatus.PhotoFin);
             for (int i = 0; i < 5; i++) Next(form);
+            return form;
+        }
+
+        // From the printer page to the evaluate page through each page's own action; Next moves only to an opened step.
+        static FormEtoProfiler WalkToEval(string name)
+        {
+            var form = OpenMainWindow();
+            StandIn.Answer(DialogResult.Ok);
+            Click(form, Resources.Btn_PanPrinter);
+            Next(form);
+            StandIn.Answer(name);
+            Click(form, Resources.Btn_FileName);
+            Next(form);
+            Click(form, Resources.Btn_PanPrint);
+            Next(form);
+            Controls(form).OfType<CheckBox>().Single(c => c.Text == Resources.Lab_SkipDry).Checked = true;
+            StandIn.Pump();
+            Next(form);
+            Next(form);
+            Assert.Contains(Controls(form).OfType<Button>(), b => b.Text == Resources.Btn_MeasureInEval);
             return form;
         }
 
