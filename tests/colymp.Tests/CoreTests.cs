@@ -149,6 +149,49 @@ namespace colymp.Tests
             Near(new[] { 30.0, 90, 220 }, D(Rgb255(scaled.Bitmap.GetPixel(112, 50))), 3);
         }
 
+        // A minimal DNG (16-bit RGGB mosaic, identity colour matrix): left half red, right half blue.
+        static void WriteDng(string file, int w, int h)
+        {
+            var tags = new List<(ushort tag, ushort type, byte[] data, int count)>();
+            void Tag(ushort tag, ushort type, int count, params uint[] v) =>
+                tags.Add((tag, type, v.SelectMany(x => type == 3 ? BitConverter.GetBytes((ushort)x) : type == 1 ? new[] { (byte)x } : BitConverter.GetBytes(x)).ToArray(), count));
+            var pixels = Enumerable.Range(0, w * h).SelectMany(i =>
+            {
+                int c = i / w % 2 + i % w % 2;  // 0 red, 1 green, 2 blue
+                return BitConverter.GetBytes((ushort)(i % w < w / 2 ? new[] { 40000, 12000, 6000 }[c] : new[] { 6000, 12000, 40000 }[c]));
+            }).ToArray();
+            Tag(254, 4, 1, 0); Tag(256, 4, 1, (uint)w); Tag(257, 4, 1, (uint)h); Tag(258, 3, 1, 16); Tag(259, 3, 1, 1); Tag(262, 3, 1, 32803);
+            tags.Add((271, 2, Encoding.ASCII.GetBytes("Test\0"), 5)); Tag(273, 4, 1, 0); Tag(277, 3, 1, 1); Tag(278, 4, 1, (uint)h); Tag(279, 4, 1, (uint)pixels.Length);
+            Tag(33421, 3, 2, 2, 2); Tag(33422, 1, 4, 0, 1, 1, 2); Tag(50706, 1, 4, 1, 4, 0, 0); Tag(50717, 4, 1, 65535);
+            Tag(50721, 10, 9, 1, 1, 0, 1, 0, 1, 0, 1, 1, 1, 0, 1, 0, 1, 0, 1, 1, 1); Tag(50728, 5, 3, 1, 1, 1, 1, 1, 1); Tag(50778, 3, 1, 21);
+            int dataAt = 8 + 2 + tags.Count * 12 + 4, extra = tags.Where(t => t.data.Length > 4).Sum(t => t.data.Length);
+            using var bw = new BinaryWriter(File.Create(file));
+            bw.Write(new byte[] { 0x49, 0x49, 42, 0 }); bw.Write(8u); bw.Write((ushort)tags.Count);
+            var blobs = new List<byte>();
+            foreach (var t in tags)
+            {
+                bw.Write(t.tag); bw.Write(t.type); bw.Write((uint)t.count);
+                if (t.tag == 273) bw.Write((uint)(dataAt + extra));
+                else if (t.data.Length <= 4) bw.Write(t.data.Concat(new byte[4 - t.data.Length]).ToArray());
+                else { bw.Write((uint)(dataAt + blobs.Count)); blobs.AddRange(t.data); }
+            }
+            bw.Write(0u); bw.Write(blobs.ToArray()); bw.Write(pixels);
+        }
+
+        [Fact]
+        public void RawPhoto_IsDevelopedByDcrawEmu()
+        {
+            var dng = Path.Combine(Directory.CreateDirectory(Path.Combine(TestApp.Scratch, "core")).FullName, "photo.dng");
+            WriteDng(dng, 64, 48);
+            var raw = new LBBitmapCM(dng);
+            Assert.True(raw.IsFromRaw);
+            Assert.Equal((32, 24), (raw.Bitmap.Width, raw.Bitmap.Height));  // dcraw_emu -h gives half size
+            var left = raw.Bitmap.GetPixel(4, 12);
+            var right = raw.Bitmap.GetPixel(28, 12);
+            Assert.True(left[0] > 0.5 && left[2] < left[0] / 2, HeMe.ToStringPlain(left));
+            Assert.True(right[2] > 0.5 && right[0] < right[2] / 2, HeMe.ToStringPlain(right));
+        }
+
         [Fact]
         public void MunsellTable_IsTheLabIdentity()
         {
