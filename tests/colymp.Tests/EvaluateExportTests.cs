@@ -164,6 +164,50 @@ namespace colymp.Tests
         }
 
         [Fact]
+        public void MorphingDialog_ButtonsEditTheGrid_OkReturnsItAndFieldSize_CancelRestoresIt()
+        {
+            var form = OpenMainWindow();
+            var photo = new LBBitmapCM(Photo(form, "grid.png", (c, x) => x));
+            FormEtoMorphing Dialog(Morphing morphing, Action<Window> user)
+            {
+                var dlg = new FormEtoMorphing(morphing, 0.5, photo.Bitmap.NativeBitmap, form.Vm.LastChart, form.Vm.FileName, "grid.png");
+                StandIn.Answer(user);
+                dlg.ShowModal();
+                return dlg;
+            }
+            static void Press(Window w, string text) => Controls(w).OfType<Button>().First(b => b.Text == text || b.ToolTip == text).PerformClick();
+
+            var ok = Dialog(new Morphing(), w =>
+            {
+                Press(w, Resources.Btn_MorphFine);
+                Press(w, Resources.Btn_MorphCoarse);
+                Press(w, Resources.Btn_MorphTurnRight);
+                Press(w, Resources.TTBtn_MorphSizeP);
+                Press(w, Resources.Btn_MorphUndo);
+                Press(w, Resources.Btn_MorphFine);
+                Controls(w).OfType<Slider>().Single(sl => sl.MaxValue == 100).Value = 49;
+                Press(w, Resources.Btn_MorphCalc);
+            });
+            Assert.Equal(DialogResult.Ok, ok.DialogResult);
+            Assert.Equal(3, ok.Morphing.Precision);
+            // Turned right about the centre: the corner at (0.1, 0.1) goes to (0.9, 0.1); the scaling was undone.
+            Assert.Equal(new[] { 0.9, 0.1 }, ok.Morphing.GetGridElement(new[] { 0, 0 }).Select(v => Math.Round(v, 9)));
+            Assert.Equal(0.7, ok.RelFieldSizeEdge, 9);
+
+            var kept = new Morphing();
+            var cancelled = Dialog(kept, w =>
+            {
+                Press(w, Resources.Btn_MorphTurnRight);
+                StandIn.Answer(DialogResult.Ok);
+                Press(w, Resources.Btn_MorphCancel);
+            });
+            Assert.NotEqual(DialogResult.Ok, cancelled.DialogResult);
+            Assert.True(cancelled.Morphing.ValueEqual(new Morphing()));
+            Assert.Contains(StandIn.Log, l => l.Contains(Resources.Msg_Morphingchanged));
+            CloseUnsaved(form);
+        }
+
+        [Fact]
         public void Evaluate_CancelledMorphingOrUnreadableImage_ChangesNothing()
         {
             var plain = tinted.Value.Plain;
