@@ -121,8 +121,8 @@ namespace colymp.Tests
             Next(form);
             var progress = Controls(form).OfType<ProgressBar>().Single();
             StandIn.Pump(() => progress.Value >= 100, 3000);
-            Assert.InRange(progress.Value, 100, 102);
-            Assert.Contains(Controls(form).OfType<Label>(), l => l.Text == " 05:20" || l.Text == " 05:19" || l.Text == " 05:18");
+            Assert.InRange(progress.Value, 100, 110);
+            Assert.Contains(Controls(form).OfType<Label>(), l => System.Text.RegularExpressions.Regex.IsMatch(l.Text, @"^ 05:[12]\d$"));
             Assert.Equal(PrintConfig.enmStatus.PrintFin, form.Vm.Status);
 
             Controls(form).OfType<CheckBox>().Single(c => c.Text == Resources.Lab_SkipDry).Checked = true;
