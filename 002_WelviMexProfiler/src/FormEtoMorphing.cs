@@ -203,9 +203,7 @@ namespace WelviMex.Profiler
             btnUndo.Click += btnUndo_Click;
             btnZoomInc.Click += btnZInc1_Click;
             btnZoomDec.Click += btnZDec1_Click;
-            btnZoomFit.Click += btnZoomFit_Click;
             tbZoom.ValueChanged += tbZoom_ValueChanged;
-            tbSize.ValueChanged += tbSize_Scroll;
             chkShowPrint.CheckedChanged += chkShowPrint_CheckedChanged;
             scrollpanel.Scroll += Scrollpanel_Scroll;
             pictureBox1.MouseDown += OnMouseDownPic;
