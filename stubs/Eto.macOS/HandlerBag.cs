@@ -67,6 +67,9 @@ namespace Eto.Mac
             }
             if (name == "OnLoadComplete" && Widget is Control control)
                 WindowPart.LoadedIntoShownWindow(control);
+            // Controls sit at the screen's origin: a screen position is the position in the control.
+            if ((name == "PointFromScreen" || name == "PointToScreen") && args.Length == 1)
+                return args[0];
             // Shared pen and brush handlers: Create(...) gives the control object, GetX(widget) and
             // SetX(widget, value) read and write it.
             if (name == "Create" && method.ReturnType == typeof(object))
@@ -149,6 +152,9 @@ namespace Eto.Mac
                 return true;
             if (name == "VisualControls" && Widget is Eto.Forms.Container container)
                 return container.Controls;
+            // A control that no code gives a size fills its window.
+            if (name == "ClientSize" && Widget is Control sized && !(sized is Window))
+                return values.TryGetValue("Size", out var size) ? size : sized.ParentWindow?.Size ?? Eto.Drawing.Size.Empty;
             var attribute = Widget?.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance)?.GetCustomAttribute<DefaultValueAttribute>();
             if (attribute?.Value != null && type.IsInstanceOfType(attribute.Value))
                 return attribute.Value;

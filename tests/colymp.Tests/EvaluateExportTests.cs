@@ -208,6 +208,52 @@ namespace colymp.Tests
         }
 
         [Fact]
+        public void MorphingDialog_MouseDragsMoveAPointOrTheGrid_UndoTakesTheLastDragBack()
+        {
+            var form = OpenMainWindow();
+            var photo = new LBBitmapCM(Photo(form, "grid.png", (c, x) => x));
+            var dlg = new FormEtoMorphing(new Morphing(), 0.5, photo.Bitmap.NativeBitmap, form.Vm.LastChart, form.Vm.FileName, "grid.png");
+            var grids = new List<double[][]>();
+            var view = new Eto.Drawing.Size();
+            void Keep() => grids.Add(dlg.Morphing.AllGridElements.Select(v => v.ToArray()).ToArray());
+            StandIn.Answer((Action<Window>)(w =>
+            {
+                var pic = Controls(w).OfType<ImageView>().Single();
+                view = pic.Image.Size;
+                var mouse = (Control.ICallback)((Eto.ICallbackSource)pic).Callback;
+                void Drag(double x, double y, float dx, float dy)
+                {
+                    var at = new Eto.Drawing.PointF((int)(view.Width * x + 0.5), (int)(view.Height * y + 0.5));
+                    Mouse.Position = at;
+                    mouse.OnMouseDown(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
+                    Mouse.Position = at += new Eto.Drawing.SizeF(dx, dy);
+                    mouse.OnMouseMove(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
+                    mouse.OnMouseUp(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
+                    Keep();
+                }
+                Keep();
+                Drag(0.1, 0.1, 20, 10);
+                Drag(0.5, 0.5, -10, 30);
+                Find<Button>(w, Resources.Btn_MorphUndo).PerformClick();
+                Keep();
+                StandIn.Answer(DialogResult.Ok);
+                Find<Button>(w, Resources.Btn_MorphCancel).PerformClick();
+            }));
+            dlg.ShowModal();
+
+            var image = photo.Bitmap.NativeBitmap;
+            Assert.True(view.Width > 400 && Math.Abs((double)view.Width / view.Height - (double)image.Width / image.Height) < 0.01);
+            double[] Shift(int from, int to, int i) => grids[to][i].Zip(grids[from][i], (a, b) => Math.Round(a - b, 9)).ToArray();
+            double[] Expected(double dx, double dy) => new[] { Math.Round(dx / view.Width, 9), Math.Round(dy / view.Height, 9) };
+            // The point under the mouse follows the drag, the others stay; a drag inside the grid moves every point.
+            Assert.Equal(Expected(20, 10), Shift(0, 1, 0));
+            Assert.All(Enumerable.Range(1, grids[0].Length - 1), i => Assert.Equal(Expected(0, 0), Shift(0, 1, i)));
+            Assert.All(Enumerable.Range(0, grids[0].Length), i => Assert.Equal(Expected(-10, 30), Shift(1, 2, i)));
+            Assert.Equal(grids[1], grids[3]);
+            CloseUnsaved(form);
+        }
+
+        [Fact]
         public void Evaluate_CancelledMorphingOrUnreadableImage_ChangesNothing()
         {
             var plain = tinted.Value.Plain;
