@@ -155,6 +155,9 @@ namespace Eto.Mac
             // A control that no code gives a size fills its window.
             if (name == "ClientSize" && Widget is Control sized && !(sized is Window))
                 return values.TryGetValue("Size", out var size) ? size : sized.ParentWindow?.Size ?? Eto.Drawing.Size.Empty;
+            // An image view that no code gives a size is as large as its image.
+            if (name == "Size" && Widget is ImageView view && view.Image != null)
+                return view.Image.Size;
             var attribute = Widget?.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance)?.GetCustomAttribute<DefaultValueAttribute>();
             if (attribute?.Value != null && type.IsInstanceOfType(attribute.Value))
                 return attribute.Value;

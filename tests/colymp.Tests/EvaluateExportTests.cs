@@ -215,20 +215,22 @@ namespace colymp.Tests
             var dlg = new FormEtoMorphing(new Morphing(), 0.5, photo.Bitmap.NativeBitmap, form.Vm.LastChart, form.Vm.FileName, "grid.png");
             var grids = new List<double[][]>();
             var view = new Eto.Drawing.Size();
+            var scrolled = new List<Eto.Drawing.Point>();
             void Keep() => grids.Add(dlg.Morphing.AllGridElements.Select(v => v.ToArray()).ToArray());
             StandIn.Answer((Action<Window>)(w =>
             {
                 var pic = Controls(w).OfType<ImageView>().Single();
                 view = pic.Image.Size;
                 var mouse = (Control.ICallback)((Eto.ICallbackSource)pic).Callback;
-                void Drag(double x, double y, float dx, float dy)
+                void Drag(double x, double y, float dx, float dy, Keys keys = Keys.None)
                 {
                     var at = new Eto.Drawing.PointF((int)(view.Width * x + 0.5), (int)(view.Height * y + 0.5));
                     Mouse.Position = at;
-                    mouse.OnMouseDown(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
+                    mouse.OnMouseMove(pic, new MouseEventArgs(MouseButtons.None, keys, at));
+                    mouse.OnMouseDown(pic, new MouseEventArgs(MouseButtons.Primary, keys, at));
                     Mouse.Position = at += new Eto.Drawing.SizeF(dx, dy);
-                    mouse.OnMouseMove(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
-                    mouse.OnMouseUp(pic, new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
+                    mouse.OnMouseMove(pic, new MouseEventArgs(MouseButtons.Primary, keys, at));
+                    mouse.OnMouseUp(pic, new MouseEventArgs(MouseButtons.Primary, keys, at));
                     Keep();
                 }
                 Keep();
@@ -236,6 +238,14 @@ namespace colymp.Tests
                 Drag(0.5, 0.5, -10, 30);
                 Find<Button>(w, Resources.Btn_MorphUndo).PerformClick();
                 Keep();
+                // Zoomed in, a Shift-drag pans: the view scrolls against the drag, bounded to the content.
+                var scroll = Controls(w).OfType<Scrollable>().Single();
+                for (var i = 0; i < 5; i++)
+                    Find<Button>(w, "+").PerformClick();
+                scrolled.Add(scroll.ScrollPosition);
+                Drag(0.5, 0.5, -500, -25, Keys.Shift);
+                scrolled.Add(scroll.ScrollPosition);
+                scrolled.Add(new Eto.Drawing.Point(scroll.Content.Size - scroll.ClientSize));
                 StandIn.Answer(DialogResult.Ok);
                 Find<Button>(w, Resources.Btn_MorphCancel).PerformClick();
             }));
@@ -250,6 +260,9 @@ namespace colymp.Tests
             Assert.All(Enumerable.Range(1, grids[0].Length - 1), i => Assert.Equal(Expected(0, 0), Shift(0, 1, i)));
             Assert.All(Enumerable.Range(0, grids[0].Length), i => Assert.Equal(Expected(-10, 30), Shift(1, 2, i)));
             Assert.Equal(grids[1], grids[3]);
+            Assert.Equal(grids[3], grids[4]);
+            Assert.True(scrolled[0].X > 0 && scrolled[0].X + 500 > scrolled[2].X && scrolled[0].Y + 25 < scrolled[2].Y);
+            Assert.Equal(new Eto.Drawing.Point(scrolled[2].X, scrolled[0].Y + 25), scrolled[1]);
             CloseUnsaved(form);
         }
 
