@@ -20,6 +20,14 @@ namespace colymp.Tests
     {
         [DllImport(NativeMethods.lcmsLib)]
         static extern uint cmsGetProfileInfoASCII(IntPtr profile, int info, string language, string country, byte[] buffer, uint size);
+        [DllImport(NativeMethods.lcmsLib)]
+        static extern IntPtr cmsD50_xyY();
+        [DllImport(NativeMethods.lcmsLib)]
+        static extern IntPtr cmsBuildGamma(IntPtr context, double gamma);
+        [DllImport(NativeMethods.lcmsLib)]
+        static extern IntPtr cmsCreateGrayProfile(IntPtr whitePoint, IntPtr transferFunction);
+        [DllImport(NativeMethods.lcmsLib)]
+        static extern bool cmsSaveProfileToMem(IntPtr profile, byte[] memory, ref uint bytesNeeded);
 
         static void Near(IEnumerable<double> expected, IEnumerable<double> actual, double tolerance)
         {
@@ -84,6 +92,11 @@ namespace colymp.Tests
             Assert.Equal(lut.OutputTables, readLut.OutputTables);
             Assert.Equal(bytes, read.GenProfileBytes());
 
+            // A lutAtoB/lutBtoA CLUT header: sixteen grid sizes, then the precision.
+            object clutHeader = new IccFormat.icCLutStruct();
+            new StructReader(new MemoryStream(Enumerable.Range(9, 20).Select(i => (byte)i).ToArray())).ReadObject(ref clutHeader);
+            Assert.Equal(25, ((IccFormat.icCLutStruct)clutHeader).prec);
+
             var lcms = NativeMethods.cmsOpenProfileFromMem(bytes, (uint)bytes.Length);
             Assert.NotEqual(IntPtr.Zero, lcms);
             var desc = new byte[64];
@@ -147,6 +160,15 @@ namespace colymp.Tests
             Assert.Equal((150, 100, "Adobe RGB (1998)"), (scaled.Bitmap.Width, scaled.Bitmap.Height, scaled.ColorProfile.GetDescription()));
             Near(new[] { 200.0, 60, 40 }, D(Rgb255(scaled.Bitmap.GetPixel(37, 50))), 3);
             Near(new[] { 30.0, 90, 220 }, D(Rgb255(scaled.Bitmap.GetPixel(112, 50))), 3);
+
+            // A photo with a grey profile is scaled in RGB as well.
+            var grey = new byte[4096];
+            uint greySize = (uint)grey.Length;
+            Assert.True(cmsSaveProfileToMem(cmsCreateGrayProfile(cmsD50_xyY(), cmsBuildGamma(IntPtr.Zero, 2.2)), grey, ref greySize));
+            grey = grey.Take((int)greySize).ToArray();
+            var greyJpg = Path.Combine(dir, "grey.jpg");
+            File.WriteAllBytes(greyJpg, jpeg.Take(2).Concat(new byte[] { 0xFF, 0xE2, (byte)((grey.Length + 16) >> 8), (byte)(grey.Length + 16) }).Concat(Encoding.ASCII.GetBytes("ICC_PROFILE\0\x01\x01")).Concat(grey).Concat(jpeg.Skip(2)).ToArray());
+            Assert.Equal((150, 100), (new LBBitmapCM(greyJpg, 100).Bitmap.Width, new LBBitmapCM(greyJpg, 100).Bitmap.Height));
         }
 
         // A minimal DNG (16-bit RGGB mosaic, identity colour matrix): left half red, right half blue.
@@ -299,6 +321,64 @@ namespace colymp.Tests
             Assert.Equal((columns * size, rows * size + 75), (bmp.Width, bmp.Height));
             foreach (var p in all)
                 Assert.Equal(Rgb255(p.PrintRGB), Rgb255(bmp.GetPixel(p.Column * size + size / 2, 75 + p.Row * size + size / 2)));
+
+            // A patch added later makes a new layout, not one on top of the old.
+            chart.AddPatch(new ChartPatch { PrintRGB = V(0.5, 0.25, 0.75) });
+            chart.FinalizeLayout();
+            all = Enum.GetValues<ChartPatchType>().SelectMany(chart.AllPatches).ToList();
+            Assert.Equal((1001, 25), (chart.AllPatches(ChartPatchType.Normal).Count(), chart.AllPatches(ChartPatchType.White).Count()));
+            Assert.Equal(all.Count, all.Select(p => (p.Row, p.Column)).Distinct().Count());
+        }
+
+        // A special layout has no base row or column: under light falling off to the right, every
+        // grey patch measures the same once the white corners' gains are interpolated at its place.
+        [Fact]
+        public void Chart_SpecialLayout_WhiteGainsEvenOutTheLight()
+        {
+            var chart = new EdlChart();
+            chart.CreateSpecialLayout(2, 6, 6);
+            var bmp = new LBBitmap(600, 600);
+            var white = ColorCalc.SrgbToXYZ(V(1, 1, 1));
+            foreach (var p in chart.AllPatches(ChartPatchType.White).Concat(chart.AllPatches(ChartPatchType.Normal)))
+                bmp.FillRectangle(ColorCalc.XyzToSrgb(white * ((p.PatchType == ChartPatchType.White ? 1 : 0.4) / (1 + 0.25 * p.Column))), 60 + 80 * p.Column, 60 + 80 * p.Row, 80, 80);
+            chart.MeasureChart(bmp, 0.5, new Morphing(), new ProgressItem(100), new ColorCalcRGBToXYZ(BasicRes.WPF_sRGB));
+            var greys = chart.AllPatches(ChartPatchType.Normal).Select(p => p.MeasureRGB[1]).ToList();
+            Assert.True(greys.Max() - greys.Min() < 0.02, string.Join(", ", greys));
+        }
+
+        // Interpolation follows entries changed after a first lookup; a fill with no holes changes nothing.
+        [Fact]
+        public void MultiDim_ChangedEntriesAreInterpolated_FillWithoutHolesKeepsTheData()
+        {
+            var lut = new MultiDim(3, 2);
+            for (int i = 0; i < 8; i++)
+                lut[i] = V(i);
+            Near(new[] { 3.5 }, lut.CalcInterpol(V(0.5, 0.5, 0.5)), 1e-9);
+            lut[7] = V(15);
+            Near(new[] { 7.5 }, lut.CalcInterpol(V(0.5, 0.5, 0.5)), 1e-9);
+
+            var flags = new MultiDim(3, 2);
+            for (int i = 0; i < 8; i++)
+                flags[i] = V(1);
+            new FillLabLut(lut, flags, null).DoFill(new ProgressItem(100));
+            Near(new[] { 15.0 }, lut[7], 0);
+        }
+
+        // A saved or loaded document matches its file; a later write to the file is seen as a change outside.
+        [Fact]
+        public void Document_SavedOrLoadedMatchesItsFile_AWriteFromOutsideIsSeen()
+        {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(TestApp.Scratch, "core")).FullName, "doc.pcf");
+            var doc = new PrintConfig { Description = "saved" };
+            Assert.True(doc.Save(path));
+            Assert.Equal((false, false), (doc.IsChanged(), doc.HasChangedOutside));
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
+            Assert.True(doc.HasChangedOutside);
+
+            var loaded = EdlDocument.Load(path);
+            Assert.Equal((false, false), (loaded.IsChanged(), loaded.HasChangedOutside));
+            loaded.Description = "edited";
+            Assert.True(loaded.IsChanged());
         }
     }
 }

@@ -137,8 +137,10 @@ namespace WelviMex.Basic
 		{
 			var nsImg    = other.NativeBitmap.ToNS();
 			var nsCGImg  = nsImg.CGImage;
-			var colSpace = nsCGImg.ColorSpace;
-			// The rows are drawn in the source color space with alpha skipped, so the new bitmap
+			// An RGB layout with alpha skipped needs an RGB colour space, so grey or CMYK sources
+			// are drawn in device RGB.
+			var colSpace = nsCGImg.ColorSpace.Model == CGColorSpaceModel.RGB ? nsCGImg.ColorSpace : CGColorSpace.CreateDeviceRGB();
+			// The rows are drawn in that color space with alpha skipped, so the new bitmap
 			// is 8-bit RGB without transparency, whatever the source format was.
 			using (CGBitmapContext ctx = new CGBitmapContext(IntPtr.Zero, width, height, nsCGImg.BitsPerComponent, 0, colSpace, CGImageAlphaInfo.NoneSkipLast))
 		    {
@@ -325,6 +327,7 @@ namespace WelviMex.Basic
 			{
 				stream       = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 				loadedBitmap = new LBBitmap(stream, false);
+				stream.Close();
 			}
 			else
 			{

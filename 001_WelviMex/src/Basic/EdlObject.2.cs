@@ -405,10 +405,10 @@ namespace WelviMex.Basic
         public bool CopyLutFromUShortArray(UInt16[] input, int nOutputChannels)
         {
             bool retVal = false;
-            // The table is overwritten only when the sizes match. The method returns false in
-            // every case.
+            // The table is overwritten only when the sizes match, and only then is true returned.
             if (input.Count() == lut.Length * nOutputChannels)
             {
+                retVal = true;
                 lutDxxxValid = false;
                 for (int j = 0; j < lut.Length; j++)
                 {
@@ -437,13 +437,13 @@ namespace WelviMex.Basic
         public Vector this[int linIndex]
         {
             get { return lut[linIndex]; }
-            set { lut[linIndex] = value; }
+            set { lut[linIndex] = value; lutDxxxValid = false; }
         }
 
         public Vector this[int[] multiDimIndex]
         {
             get { return lut[CalcLinIndex(multiDimIndex)]; }
-            set { lut[CalcLinIndex(multiDimIndex)] = value; }
+            set { lut[CalcLinIndex(multiDimIndex)] = value; lutDxxxValid = false; }
         }
 
         static public bool IncrementIndex(int[] multiDimIndex, int start, int countPerElement)
@@ -758,7 +758,8 @@ namespace WelviMex.Basic
         {
             this.mDimLabVal = new MultiDim(mDimData.InputDim, mDimData.CountPerDim);
             this.simObject = simObject;
-            for (int i = 0; i < mDimInf.CalcLutLength(); i++)
+            // Without holes the base class clears mDimInf, and there is nothing to mark.
+            for (int i = 0; i < (mDimInf?.CalcLutLength() ?? 0); i++)
             {
                 if (mDimInf[i][0] == 1 /* fixed hole */)
                 {

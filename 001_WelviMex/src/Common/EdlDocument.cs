@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using WelviMex.Basic;
 using System.Reflection;
@@ -36,6 +38,33 @@ namespace WelviMex.Common
                 }
             }
             return thisAssembly;
+        }
+
+        /// <summary>
+        /// Binds only the types a document is made of while it is loaded: this program's and the
+        /// Vector library's classes, primitives, strings, dates and the generic collections of
+        /// these. Any other type in a file stops the load.
+        /// </summary>
+        private sealed class DocumentBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsDocumentType(type))
+                    throw new SerializationException(String.Format(WelviMex.Basic.Properties.Resources.Error_Unable_to_load_file_0, typeName));
+                return type;
+            }
+
+            private static bool IsDocumentType(Type type)
+            {
+                if (type.HasElementType)
+                    return IsDocumentType(type.GetElementType());
+                if (type.IsConstructedGenericType)
+                    return IsDocumentType(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsDocumentType);
+                return type.Assembly == typeof(EdlDocument).Assembly || type.Assembly == typeof(MathNet.Numerics.LinearAlgebra.Vector).Assembly
+                    || type.IsPrimitive || type == typeof(string) || type == typeof(DateTime) || type == typeof(Decimal)
+                    || (type.Assembly == typeof(object).Assembly && type.Namespace == "System.Collections.Generic");
+            }
         }
         #endregion
 
@@ -105,7 +134,8 @@ namespace WelviMex.Common
             get { return this.isNew; }
         }
 
-        /// <summary>Covers the timestamp of the last file access UTC.</summary>
+        /// <summary>Covers the timestamp of the last file access UTC; it belongs to the file, not to its content.</summary>
+        [NonSerialized]
         private DateTime lastSaveTime;
 
         /// <summary>Covers the licensing info on creation time.</summary>
@@ -212,6 +242,8 @@ namespace WelviMex.Common
         public EdlDocument()
         {
             this.VersionOfAppCreate = GetAssemblyVersion();
+            // The handler is static: it is attached once however many documents are created.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
         }
 
@@ -240,8 +272,13 @@ namespace WelviMex.Common
                 }
 
                 this.VersionOfAppSave = GetAssemblyVersion();
-                formatter.Serialize(fileStream, this);
+                // Name and saved state are set before serializing, so the file holds what the
+                // document holds afterwards, and the timestamp is taken once the data is written.
                 this.FileName = fileName;
+                this.IsNew = false;
+                formatter.Serialize(fileStream, this);
+                fileStream.Flush();
+                this.UpdateTimestamp();
             }
             catch (Exception exc)
             {
@@ -302,6 +339,7 @@ namespace WelviMex.Common
             {
                 fileStream = new FileStream(fileName, FileMode.Open);
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new DocumentBinder();
                 returnValue = formatter.Deserialize(fileStream) as EdlDocument;
 
                 if (returnValue == null)
@@ -310,6 +348,7 @@ namespace WelviMex.Common
                 }
 
                 returnValue.FileName = fileName;
+                returnValue.IsNew = false;
                 returnValue.UpdateTimestamp();
             }
             catch (Exception exc)

@@ -106,9 +106,12 @@ namespace WelviMex.ProfilerBasic
         public void FinalizeLayout()
         {
             // This runs only once per layout; AddPatch clears the flag so the layout is recomputed
-            // after any change.
+            // after any change, from the added patches alone: the white, fill and black patches of
+            // an earlier layout are dropped and every added patch is placed anew.
             if (!layoutDefined)
             {
+                patches.RemoveAll(patch => patch.PatchType != ChartPatchType.Normal);
+                patches.ForEach(patch => { patch.Row = int.MaxValue; patch.Column = int.MaxValue; });
                 // layout
                 double fillFactor = 1;
                 int nPatches = patches.Count;
@@ -601,6 +604,8 @@ namespace WelviMex.ProfilerBasic
             columns = nCols;
             rows = nRows;
             nWhiteGrid = nWhite;
+            baseRow = 0;
+            baseCol = 0;
 
             // busy grid => flags which grid points are already used
             bool[,] busyGrid = new bool[columns, rows];

@@ -202,7 +202,7 @@ namespace WelviMex.ProfilerBasic
 						}
 
 						double additionalWeightOnIdealOrig = Math.Min (1, orig2Dev / 25);
-						lerpIdealToDevice = Math.Min (lerpIdealToDevice, additionalWeightOnIdealOrig);
+						lerpIdealToDevice = outside ? 1 : Math.Min (lerpIdealToDevice, additionalWeightOnIdealOrig);
 						pcsToDev [index].ScaleInplace (1 - lerpIdealToDevice);
 						pcsToDev [index].AddInplace (idealRGB * lerpIdealToDevice);
 					}

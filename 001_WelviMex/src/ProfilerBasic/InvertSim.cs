@@ -71,9 +71,8 @@ namespace WelviMex.ProfilerBasic
             Vector solution = new Vector(3, 0);
             int cntErr = 0;
             double startDiv = 0.01;
-            // This subtracts the Lab target from an RGB start value, so the first progress ratio
-            // compares values in different spaces.
-            double distOrig = (startValue - lab).Norm();
+            // The Lab distance of the start value, the base of the first progress ratio.
+            double distOrig = (lab - simObject.SimulateLabAt(startValue)).Norm();
             double prevDist = distOrig;
             for (int iter = 0; iter < 200;iter++)
             {

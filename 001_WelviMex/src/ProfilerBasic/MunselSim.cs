@@ -90,9 +90,9 @@ namespace WelviMex.ProfilerBasic
 					foreach (var vect in lut.Lut)
 					{
 						vect[0] *= 100.0 / 65535.0;
-						// a and b map as v / 255 - 128. For example, 32640 maps to 0.
-						vect[1] = (vect[1] / 255) - 128;
-						vect[2] = (vect[2] / 255) - 128;
+						// a and b map as v / 256 - 128 (legacy 16-bit Lab). For example, 32768 maps to 0.
+						vect[1] = (vect[1] / 256) - 128;
+						vect[2] = (vect[2] / 256) - 128;
 					}
 				}
 			}

@@ -43,12 +43,21 @@ namespace CoreGraphics
 
 	public enum CGImageAlphaInfo { NoneSkipLast = 5 }
 
+	public enum CGColorSpaceModel { Unknown = -1, Monochrome, RGB, CMYK }
+
 	public class CGColorSpace : IDisposable
 	{
 		/// <summary>ICC profile of the space, or null for an untagged (device RGB) space.</summary>
 		internal readonly byte[] IccData;
 
 		internal CGColorSpace(byte[] iccData) { IccData = iccData; }
+
+		public static CGColorSpace CreateDeviceRGB() => new CGColorSpace(null);
+
+		/// <summary>The model named by the profile's data colour space (header bytes 16-19); untagged is RGB.</summary>
+		public CGColorSpaceModel Model =>
+			IccData == null || IccData.Length < 20 ? CGColorSpaceModel.RGB :
+			System.Text.Encoding.ASCII.GetString(IccData, 16, 4) switch { "RGB " => CGColorSpaceModel.RGB, "GRAY" => CGColorSpaceModel.Monochrome, "CMYK" => CGColorSpaceModel.CMYK, _ => CGColorSpaceModel.Unknown };
 
 		public void Dispose() { }
 	}
@@ -73,11 +82,14 @@ namespace CoreGraphics
 		readonly SKBitmap bitmap;
 		readonly CGColorSpace colorSpace;
 
-		/// <summary>Only a context that allocates its own 8-bit RGB memory (data = IntPtr.Zero) is supported; alpha is skipped.</summary>
+		/// <summary>Only a context that allocates its own 8-bit RGB memory (data = IntPtr.Zero) is supported; alpha is skipped.
+		/// As in CoreGraphics, an alpha layout that skips a channel needs an RGB colour space.</summary>
 		public CGBitmapContext(IntPtr data, nint width, nint height, nint bitsPerComponent, nint bytesPerRow, CGColorSpace colorSpace, CGImageAlphaInfo bitmapInfo)
 		{
 			if (data != IntPtr.Zero)
 				throw new NotSupportedException("CGBitmapContext stand-in allocates its own memory");
+			if (colorSpace.Model != CGColorSpaceModel.RGB)
+				throw new Exception("Could not create a bitmap context for this colour space and alpha layout");
 			bitmap = new SKBitmap(new SKImageInfo((int)width, (int)height, SKColorType.Rgba8888, SKAlphaType.Unpremul));
 			bitmap.Erase(SKColors.Black);
 			this.colorSpace = colorSpace;

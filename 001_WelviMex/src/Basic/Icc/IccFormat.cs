@@ -129,11 +129,7 @@ namespace WelviMex.Basic.Icc
         [Serializable]
         public class icInt32Array
         {
-            /// <summary>
-            /// Declared as Int16 despite the class name, so values read through this class are
-            /// 16-bit.
-            /// </summary>
-            public Int16[] data;
+            public Int32[] data;
         }
 
         /// <summary>
@@ -361,10 +357,10 @@ namespace WelviMex.Basic.Icc
         public class icCLutStruct
         {
             /// <summary>
-            /// Holds a single grid size, whereas the stored CLUT gives one grid size per input
-            /// channel.
+            /// One grid size per input channel; the stored CLUT has room for sixteen channels.
             /// </summary>
-            public Byte gridPoints;
+            [ArraySize(16)]
+            public Byte[] gridPoints;
             /// <summary>
             /// Precision is in bytes per CLUT value: 1 means 8-bit and 2 means 16-bit.
             /// </summary>

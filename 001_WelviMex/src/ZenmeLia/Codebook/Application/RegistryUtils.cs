@@ -47,10 +47,9 @@ public class RegistryUtils
     {
         RegistryKey regKey = GetRegistryRootKey (rootKey).OpenSubKey (keyPath);
         object ret1 = defaultValue;
-        // The default is used only when the key itself is missing. If the key exists but the value
-        // does not, GetValue returns null.
+        // The default is used when the key or the value is missing.
         if (regKey != null)
-            ret1 = regKey.GetValue (valueName);
+            ret1 = regKey.GetValue (valueName, defaultValue);
         return ret1;
     }
 
@@ -122,11 +121,10 @@ public class RegistryUtils
 
     public static void DeleteKey (RegistryRootKeys rootKey, string keyPath)
     {
-        // The path must contain a backslash. Otherwise pos is -1 and Substring throws. For
-        // example, "Software\welviMex\colymp" splits into parent "Software\welviMex" and name
-        // "colymp".
+        // For example, "Software\welviMex\colymp" splits into parent "Software\welviMex" and name
+        // "colymp"; a path without a backslash names a key directly under the root.
         int pos = keyPath.LastIndexOf ("\\");
-        string parentKeyPath = keyPath.Substring (0, pos);
+        string parentKeyPath = keyPath.Substring (0, Math.Max (pos, 0));
         string subKeyName = keyPath.Substring (pos + 1, keyPath.Length - pos - 1);
         RegistryKey reg = GetRegistryRootKey (rootKey).OpenSubKey (parentKeyPath, true);
         // DeleteSubKey throws if the key still has subkeys or does not exist.
