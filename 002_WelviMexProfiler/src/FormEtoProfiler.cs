@@ -213,8 +213,8 @@ namespace WelviMex.Profiler
         public static string FileNameOfDragEvent(DragEventArgs e)
         {
             // Only the first dropped URI is looked at; a drop of several files acts on the first
-            // one only.
-            var fileUrl = new Foundation.NSUrl(e.Data.Uris[0]?.OriginalString);
+            // one only, and a drop without URIs, such as plain text, gives no file name.
+            var fileUrl = e.Data.Uris?.FirstOrDefault() is Uri uri ? new Foundation.NSUrl(uri.OriginalString) : null;
             if (fileUrl == null || !fileUrl.IsFileUrl) return null;
             return fileUrl.Path;
         }
@@ -223,7 +223,9 @@ namespace WelviMex.Profiler
         {
             var fileName = FileNameOfDragEvent(e);
             // A pcf file may be dropped on any page, but an image only on the evaluation or export
-            // page, the pages that can use it. Without an effect set the drop is refused.
+            // page, the pages that can use it. Without an effect set the drop is refused, as it is
+            // for content that is not a file.
+            if (fileName == null) return;
             if (CommonMethods.IsPcfFile(fileName) || (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw) && (selectedPage == enmPanels.eEval || selectedPage == enmPanels.eExport)))
                 e.Effects = DragEffects.Link | DragEffects.Copy | DragEffects.Move;
         }
@@ -239,6 +241,8 @@ namespace WelviMex.Profiler
                 if (CommonMethods.IsPcfFile(fileName) && CanWeLoadOrInitNewOrQuit())
                 {
                     Vm.Load(fileName);
+                    // Like DoOpen, this restores the page stored in the loaded file.
+                    SelectPage(SelectedPageModel);
                 }
 
                 if (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw))
@@ -500,8 +504,7 @@ namespace WelviMex.Profiler
 
                 if (dlg.ShowDialog(this.Parent) == DialogResult.Ok && dlg.FileName.Length > 0)
                 {
-                    Vm.Save(dlg.FileName);
-                    return true;
+                    return Vm.Save(dlg.FileName);
                 }
                 return false;
             }
@@ -520,8 +523,7 @@ namespace WelviMex.Profiler
                 // before anything is written.
                 if (Vm.HasName)
                 {
-                    Vm.Save(Vm.FileName);
-                    return true;
+                    return Vm.Save(Vm.FileName);
                 }
                 else
                 {

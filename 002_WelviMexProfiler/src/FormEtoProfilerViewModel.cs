@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using AppKit;
 using Eto;
 using Eto.Drawing;
@@ -81,7 +82,7 @@ namespace WelviMex.Profiler
                     return true;
 
                 var dic = panel?.PrintSettings["PMCustomProfileDictionaryStr"] as NSMutableDictionary;
-                var filename = dic?.Values?[0] as NSString;
+                var filename = dic?.Values?.FirstOrDefault() as NSString;
                 byte[] data;
                 // A missing dictionary or filename makes the read throw, so any failure to find or
                 // read the profile counts as not Generic RGB.
@@ -136,8 +137,8 @@ namespace WelviMex.Profiler
 		{
 			get
 			{
-				// The chart bitmap is built lazily and cached until FileName changes, which clears
-				// it.
+				// The chart bitmap is built lazily and cached until FileName changes or another
+				// document is loaded or made new, which clears it.
 				if (bitmap == null)
 				{
 					if (config.LastMeasurement.Chart == null)
@@ -224,13 +225,16 @@ namespace WelviMex.Profiler
 			return ret;
         }
 
-		public void Save(string fileName)
+		public bool Save(string fileName)
         {
 			// The print settings are copied into the config before saving, and the backup is
-			// refreshed after, so a saved document no longer counts as changed.
+			// refreshed only after a successful save, so a saved document no longer counts as
+			// changed and a failed one still does.
 			UpdatePrintSettingsToConfig();
-			config.Save(fileName);
-			UpdateBackup();
+			var ret = config.Save(fileName);
+			if (ret)
+				UpdateBackup();
+			return ret;
         }
 
 		private void UpdatePrintSettingsToConfig()
@@ -253,11 +257,13 @@ namespace WelviMex.Profiler
 			config = configLocal;
 			NSError error;
 			// The print info is rebuilt from the archived dictionary first, and the archived print
-			// settings are applied on top of it.
-			var printInfo = new NSPrintInfo(NSKeyedUnarchiver.UnarchiveTopLevelObject(NSData.FromArray(Config.PrinterSettings), out error) as NSDictionary);
+			// settings are applied on top of it. Either part that cannot be unarchived is left out,
+			// so the document still loads, with default settings for that part.
+			var printInfo = new NSPrintInfo(NSKeyedUnarchiver.UnarchiveTopLevelObject(NSData.FromArray(Config.PrinterSettings), out error) as NSDictionary ?? new NSDictionary());
 			NSError error2;
 			var aDic = NSKeyedUnarchiver.UnarchiveTopLevelObject(NSData.FromArray(Config.PrinterSettings2), out error2) as NSMutableDictionary;
-			printInfo.PrintSettings.SetValuesForKeysWithDictionary(aDic);
+			if (aDic != null)
+				printInfo.PrintSettings.SetValuesForKeysWithDictionary(aDic);
 			// The loaded print info also becomes the shared one, so later print dialogs start from
 			// the document's settings.
 			NSPrintInfo.SharedPrintInfo = printInfo;
@@ -274,6 +280,7 @@ namespace WelviMex.Profiler
 
         private void ConfigChanged()
         {
+            bitmap = null;
             imgSampleCC = null;
             imgSampleNoCC = null;
 			FireAllProperyChangedEvents();

@@ -33,9 +33,11 @@ namespace colymp.Tests
             StandIn.Pump();
         }
 
-        static DragEffects Drop(FormEtoProfiler form, string path)
+        static DragEffects Drop(FormEtoProfiler form, string path) => Drop(form, new DataObject { Uris = new[] { new Uri("file://" + path) } });
+
+        static DragEffects Drop(FormEtoProfiler form, DataObject data)
         {
-            var args = new DragEventArgs(form, new DataObject { Uris = new[] { new Uri("file://" + path) } }, DragEffects.All, PointF.Empty, Keys.None, MouseButtons.Primary, null);
+            var args = new DragEventArgs(form, data, DragEffects.All, PointF.Empty, Keys.None, MouseButtons.Primary, null);
             var callback = (Control.ICallback)((ICallbackSource)form).Callback;
             var effects = DragEffects.None;
             Application.Instance.AsyncInvoke(() =>
@@ -49,7 +51,7 @@ namespace colymp.Tests
             return effects;
         }
 
-        // J9: Save (unnamed, so through Save As), New discarding changes, Open restores description, status, page and print settings.
+        // J9: Save (unnamed, so through Save As), New discarding changes, Open restores description, status, page and print settings; New and Open show their own chart.
         [Fact]
         public void FileMenu_SaveChangeReopen_RestoresDocument()
         {
@@ -82,10 +84,20 @@ namespace colymp.Tests
             Assert.Equal(typeof(PanelFileName), Page(form));
             Assert.Equal("kept", (string)(NSString)PrintSettings(form)["ColympTest"]);
             Assert.False(form.Vm.HasChangedSinceNewOrLoad);
+
+            var chart = form.Vm.Bitmap;
+            StandIn.Answer(DialogResult.No);
+            Menu(form, Resources.Menu_New);
+            Assert.NotSame(chart, chart = form.Vm.Bitmap);
+            StandIn.Answer(DialogResult.No);
+            StandIn.Answer(path);
+            Menu(form, Resources.Menu_Open);
+            Assert.NotSame(chart, form.Vm.Bitmap);
+            StandIn.Answer(DialogResult.No);
             form.Close();
         }
     
-        // J9: the save question comes only after a change; Yes saves first, Cancel keeps New/Open/Close/Quit from acting; Close ends and writes the recent list.
+        // J9: the save question comes only after a change; Yes saves first (a failed save keeps the document), Cancel keeps New/Open/Close/Quit from acting; Close ends and writes the recent list.
         [Fact]
         public void UnsavedChanges_AskedOnlyWhenChanged_YesSavesFirst_CancelKeeps()
         {
@@ -100,6 +112,11 @@ namespace colymp.Tests
             Menu(form, Resources.Menu_Open);
             Assert.True(Asked());
             Assert.DoesNotContain(StandIn.Log, l => l.StartsWith(nameof(OpenFileDialog)));
+            Assert.Equal("first", form.Vm.Description);
+
+            StandIn.Answer(DialogResult.Yes);
+            StandIn.Answer(Path.Combine(Docs, "missing", "no.pcf"));
+            Menu(form, Resources.Menu_New);
             Assert.Equal("first", form.Vm.Description);
 
             var path = Path.Combine(Docs, "yes.pcf");
@@ -124,7 +141,7 @@ namespace colymp.Tests
             Assert.Contains(MruList.Load(GlobalCnsts.ColympMruFilePath, 25).Elements, i => i.FullPathName == path);
         }
 
-        // J9: the recent list written on close shows after a restart; a gone entry is skipped; clear orphaned / clear; a damaged .pcf shows its error and keeps the document.
+        // J9: the recent list written on close shows after a restart; a gone entry is skipped; clear orphaned / clear; a damaged .pcf shows its error and keeps the document; damaged printer settings give default ones.
         [Fact]
         public void RecentFiles_SurviveRestart_MissingSkipped_ClearOrphanedAndClear_DamagedFileRefused()
         {
@@ -156,6 +173,13 @@ namespace colymp.Tests
             Assert.Equal(kept, form.Vm.FileName);
             Assert.Equal("kept", form.Vm.Description);
 
+            var damaged = Path.Combine(Docs, "damaged.pcf");
+            new PrintConfig { Description = "damaged", PrinterSettings = new byte[] { 1 }, PrinterSettings2 = new byte[] { 1 } }.Save(damaged);
+            StandIn.Answer(damaged);
+            Menu(form, Resources.Menu_Open);
+            Assert.Equal(damaged, form.Title);
+            Assert.False(form.Vm.HasChangedSinceNewOrLoad);
+
             Menu(form, Resources.Menu_ClearOrphanedMRU);
             Assert.Contains(kept, Recent(form));
             Assert.DoesNotContain(gone, Recent(form));
@@ -164,7 +188,7 @@ namespace colymp.Tests
             form.Close();
         }
 
-        // J10: a dropped .pcf opens with its measurement and ICC data; an image loads as the sample on export and opens the morphing dialog on evaluate; other drops are refused.
+        // J10: a dropped .pcf opens with its measurement and ICC data; an image loads as the sample on export and opens the morphing dialog on evaluate; other drops, plain text too, are refused.
         [Fact]
         public void DragAndDrop_PcfOpens_ImageMeasuredOnEvalLoadedOnExport_OthersRefused()
         {
@@ -184,6 +208,7 @@ namespace colymp.Tests
 
             var form = OpenMainWindow();
             Assert.Equal(DragEffects.None, Drop(form, text));
+            Assert.Equal(DragEffects.None, Drop(form, new DataObject { Text = "notes" }));
             Assert.Equal(DragEffects.None, Drop(form, image));
             Assert.NotEqual(DragEffects.None, Drop(form, path));
             Assert.Equal("measured", form.Vm.Description);
