@@ -269,9 +269,9 @@ namespace WelviMex.Profiler
             // fit 0.5 at slider 2 gives 0.5 * 1.3225 = 0.66125.
             var factor = zoomFact * Math.Pow(1.15, tbZoom.Value);
             scale = new scaleToG((int)(myImage.Width * factor + 0.5), (int)(myImage.Height * factor + 0.5));
-            // The bitmap size is the pixel position of unit point (1,1), so it is one pixel short
-            // of the scaled size on each axis.
-            drawBmp = new Bitmap( new Size( scale.VectToPoint( HeMe.NewVect2(1d, 1d) ) ), PixelFormat.Format32bppRgba);
+            // The bitmap reaches one pixel past the pixel position of unit point (1,1), so the
+            // right and bottom grid nodes and lines lie inside it.
+            drawBmp = new Bitmap( new Size( scale.VectToPoint( HeMe.NewVect2(1d, 1d) ) ) + 1, PixelFormat.Format32bppRgba);
             pictureBox1.Image = drawBmp;
         }
 
@@ -380,7 +380,7 @@ namespace WelviMex.Profiler
 
 
                     /// now the print patches and resp the chamber polys
-                    Pen localDashedPen = new Pen(Colors.White);
+                    using Pen localDashedPen = new Pen(Colors.White);
                     localDashedPen.DashStyle = DashStyles.Dash;
                     // Patches are laid out in original chart space and mapped through the
                     // morphing, so they follow every grid edit.
@@ -412,7 +412,8 @@ namespace WelviMex.Profiler
                             var wf = pli.ColorEtc.PrintRGB;
                             // Alpha 0.5 lets the image show through the print colour.
                             var mCol = new Color((float)wf[0], (float)wf[1], (float)wf[2], 0.5f);
-                            gr.FillPolygon(new SolidBrush(mCol), polyMorphView);
+                            using var brush = new SolidBrush(mCol);
+                            gr.FillPolygon(brush, polyMorphView);
                         }
 
                     }

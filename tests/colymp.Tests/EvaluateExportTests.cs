@@ -204,6 +204,19 @@ namespace colymp.Tests
             Assert.NotEqual(DialogResult.Ok, cancelled.DialogResult);
             Assert.True(cancelled.Morphing.ValueEqual(new Morphing()));
             Assert.Contains(StandIn.Log, l => l.Contains(Resources.Msg_Morphingchanged));
+
+            // A grid on the image's edges: its bottom-right node is drawn as fully as its top-left one.
+            var edges = new Morphing();
+            foreach (var v in edges.AllGridElements) { v[0] = Math.Round(v[0]); v[1] = Math.Round(v[1]); }
+            var red = new int[2];
+            Dialog(edges, w =>
+            {
+                var image = (Eto.Drawing.Bitmap)Controls(w).OfType<ImageView>().Single().Image;
+                int Red(int x0, int y0) => Enumerable.Range(0, 64).Count(i => image.GetPixel(x0 + i % 8, y0 + i / 8) is var c && c.R > 0.9 && c.G < 0.1 && c.A > 0.9);
+                red = new[] { Red(0, 0), Red(image.Width - 8, image.Height - 8) };
+                Press(w, Resources.Btn_MorphCancel);
+            });
+            Assert.Equal(red[0], red[1]);
             CloseUnsaved(form);
         }
 
@@ -220,7 +233,7 @@ namespace colymp.Tests
             StandIn.Answer((Action<Window>)(w =>
             {
                 var pic = Controls(w).OfType<ImageView>().Single();
-                view = pic.Image.Size;
+                view = pic.Image.Size - 1; // the unit square, from the first pixel to the last
                 var mouse = (Control.ICallback)((Eto.ICallbackSource)pic).Callback;
                 void Drag(double x, double y, float dx, float dy, Keys keys = Keys.None)
                 {
