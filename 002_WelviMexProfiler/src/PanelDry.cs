@@ -54,7 +54,9 @@ namespace WelviMex.Profiler
 			labDryMinutes.Bind (c => c.Enabled, VM, m => m.StatusShowDry);
 			progDrySeconds.Bind (c => c.Enabled, VM, m => m.StatusShowDry);
 
-			// Subscribed only when shown, so showing the panel again adds another handler.
+			// Subscribed only when shown; removed first, so showing the panel again does not add
+			// another handler.
+			VM.PropertyChanged -= VM_PropertyChanged;
 			VM.PropertyChanged += VM_PropertyChanged;
 			StartOrStopTimer ();
 		}

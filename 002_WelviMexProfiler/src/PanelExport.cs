@@ -36,8 +36,8 @@ namespace WelviMex.Profiler
       btnExportIcc.Click += (sender, e) => FormProfiler.ExportIccProfile();
 
       // Bindings and the view-model subscription are set up here rather than in the constructor;
-      // each further Shown event subscribes VM_PropertyChanged again and adds the same bindings
-      // again.
+      // each further Shown event adds the same bindings again, while VM_PropertyChanged is
+      // removed before it is subscribed, so it runs once per change.
       Shown += (sender, e) =>
       {
         btnExportIcc.Bind(c => c.Enabled, VM, m => m.HasICCData);
@@ -45,6 +45,7 @@ namespace WelviMex.Profiler
         rbRendIntent.Bind(c => c.SelectedValue, VM, m => m.RendIntent);
 
         // Bind events
+        VM.PropertyChanged -= VM_PropertyChanged;
         VM.PropertyChanged += VM_PropertyChanged;
 
         // Set size of image display
@@ -127,14 +128,14 @@ namespace WelviMex.Profiler
 
     private void BtnPrintImage_Click(object sender, EventArgs e)
     {
-      var dlg = new PrintDialog
+      using var dlg = new PrintDialog
       {
         PrintSettings = VM.PrintSettings  // At least on Mac, it is necessary to set the values remembered from last time.
       };
       var control = dlg.ControlObject;
       if (dlg.ShowDialog(Parent) == DialogResult.Ok)
       {
-        PrintDocument printDocument = new PrintDocument
+        using PrintDocument printDocument = new PrintDocument
         {
           PrintSettings = dlg.PrintSettings  // It is very unhandy that the printer setting is only available after a print dialog is ok - on MacOS, it may be available before but in GTK it is definitely not available before the dialog has shown!
         };
@@ -153,7 +154,7 @@ namespace WelviMex.Profiler
 
     private void BtnExportImage_Click(object sender, EventArgs e)
     {
-      FileDialog fileDialog = new SaveFileDialog();
+      using FileDialog fileDialog = new SaveFileDialog();
       fileDialog.Filters.Add(GlobalCnsts.FilterTiff);
       // Without a loaded sample the dialog proposes the demo image name.
       if (!string.IsNullOrEmpty(VM.NameImgSample))

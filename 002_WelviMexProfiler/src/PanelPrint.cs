@@ -49,17 +49,19 @@ namespace WelviMex.Profiler
 
 			var gr = e.Graphics;
 
-			// The error box is shown but drawing still continues; with a zero size the scale
-			// divisions below yield infinity or NaN.
+			// The error box is shown and nothing is drawn; with a zero size the scale divisions
+			// below would yield infinity or NaN.
 			if ((gr.ClipBounds.Height < 1) || (gr.ClipBounds.Width < 1) ||
 				(bmp.Height < 1) || (bmp.Width < 1)) {
 				HeMe.ExceptionMessageBox (new Exception (Resources.Error_0Size));
+				return;
 			}
 
 			// Rotate only when page and bitmap disagree in orientation, so the long side of the
 			// chart follows the long side of the page.
+			Bitmap rotated = null;
 			if ((gr.ClipBounds.Height > gr.ClipBounds.Width) != (bmp.Height > bmp.Width)) {
-				bmp = RotateBitmap (bmp);
+				bmp = rotated = RotateBitmap (bmp);
 			}
 
 			var scaleX1 = gr.ClipBounds.Height / bmp.Height;
@@ -80,6 +82,7 @@ namespace WelviMex.Profiler
 				  height);
 
 			gr.DrawImage (bmp, dstRect);
+			rotated?.Dispose ();
 		}
 
 		void Document_PrintPage (object sender, PrintPageEventArgs e)
