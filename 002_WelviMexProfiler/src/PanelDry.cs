@@ -50,6 +50,10 @@ namespace WelviMex.Profiler
 
 		void Handle_Shown (object sender, EventArgs e)
 		{
+			// Bindings of an earlier show are removed first, so only one of each stays.
+			cbSkipDry.Unbind ();
+			labDryMinutes.Unbind ();
+			progDrySeconds.Unbind ();
 			cbSkipDry.Bind (c => c.Enabled, VM, m => m.StatusShowDry);
 			labDryMinutes.Bind (c => c.Enabled, VM, m => m.StatusShowDry);
 			progDrySeconds.Bind (c => c.Enabled, VM, m => m.StatusShowDry);

@@ -36,10 +36,13 @@ namespace WelviMex.Profiler
       btnExportIcc.Click += (sender, e) => FormProfiler.ExportIccProfile();
 
       // Bindings and the view-model subscription are set up here rather than in the constructor;
-      // each further Shown event adds the same bindings again, while VM_PropertyChanged is
-      // removed before it is subscribed, so it runs once per change.
+      // the bindings and VM_PropertyChanged are removed before they are added, so each further
+      // Shown event leaves one of each.
       Shown += (sender, e) =>
       {
+        btnExportIcc.Unbind();
+        rbDisplay.Unbind();
+        rbRendIntent.Unbind();
         btnExportIcc.Bind(c => c.Enabled, VM, m => m.HasICCData);
         rbDisplay.Bind(c => c.Enabled, VM, m => m.HasICCData);
         rbRendIntent.Bind(c => c.SelectedValue, VM, m => m.RendIntent);
