@@ -225,7 +225,6 @@ namespace WelviMex.Profiler
             // A pcf file may be dropped on any page, but an image only on the evaluation or export
             // page, the pages that can use it. Without an effect set the drop is refused, as it is
             // for content that is not a file.
-            if (fileName == null) return;
             if (CommonMethods.IsPcfFile(fileName) || (CommonMethods.IsImageFile(fileName, CommonMethods.ImageFileType.ImageInclRaw) && (selectedPage == enmPanels.eEval || selectedPage == enmPanels.eExport)))
                 e.Effects = DragEffects.Link | DragEffects.Copy | DragEffects.Move;
         }

@@ -136,12 +136,13 @@ namespace colymp.Tests
             }
             var png = Path.Combine(dir, "untagged.png");
             File.WriteAllBytes(png, sk.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-            // A JPEG with Adobe RGB in an APP2 ICC_PROFILE segment right after SOI.
+            // JPEGs with a profile in an APP2 ICC_PROFILE segment right after SOI, first Adobe RGB.
             var icc = BasicRes.WPF_aRGB_inclDesc;
             var jpeg = sk.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
-            var app2 = new byte[] { 0xFF, 0xE2, (byte)((icc.Length + 16) >> 8), (byte)(icc.Length + 16) }.Concat(Encoding.ASCII.GetBytes("ICC_PROFILE\0\x01\x01")).Concat(icc);
+            byte[] Tagged(byte[] profile) => jpeg.Take(2).Concat(new byte[] { 0xFF, 0xE2, (byte)((profile.Length + 16) >> 8), (byte)(profile.Length + 16) })
+                .Concat(Encoding.ASCII.GetBytes("ICC_PROFILE\0\x01\x01")).Concat(profile).Concat(jpeg.Skip(2)).ToArray();
             var jpg = Path.Combine(dir, "adobe.jpg");
-            File.WriteAllBytes(jpg, jpeg.Take(2).Concat(app2).Concat(jpeg.Skip(2)).ToArray());
+            File.WriteAllBytes(jpg, Tagged(icc));
 
             var untagged = new LBBitmapCM(png);
             Assert.Equal(BasicRes.WPF_sRGB, untagged.ColorProfile.GetByteArray());
@@ -167,8 +168,9 @@ namespace colymp.Tests
             Assert.True(cmsSaveProfileToMem(cmsCreateGrayProfile(cmsD50_xyY(), cmsBuildGamma(IntPtr.Zero, 2.2)), grey, ref greySize));
             grey = grey.Take((int)greySize).ToArray();
             var greyJpg = Path.Combine(dir, "grey.jpg");
-            File.WriteAllBytes(greyJpg, jpeg.Take(2).Concat(new byte[] { 0xFF, 0xE2, (byte)((grey.Length + 16) >> 8), (byte)(grey.Length + 16) }).Concat(Encoding.ASCII.GetBytes("ICC_PROFILE\0\x01\x01")).Concat(grey).Concat(jpeg.Skip(2)).ToArray());
-            Assert.Equal((150, 100), (new LBBitmapCM(greyJpg, 100).Bitmap.Width, new LBBitmapCM(greyJpg, 100).Bitmap.Height));
+            File.WriteAllBytes(greyJpg, Tagged(grey));
+            var greyScaled = new LBBitmapCM(greyJpg, 100).Bitmap;
+            Assert.Equal((150, 100), (greyScaled.Width, greyScaled.Height));
         }
 
         // A minimal DNG (16-bit RGGB mosaic, identity colour matrix): left half red, right half blue.

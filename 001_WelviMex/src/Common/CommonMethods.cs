@@ -71,8 +71,8 @@ namespace WelviMex.Common
         static public bool IsImageFile (string fileName, ImageFileType imgFileType)
         {
             // GetExtension keeps the dot, e.g. ".tif". Anything shorter than three characters,
-            // including an empty extension, is rejected.
-            string ext = Path.GetExtension (fileName).ToLower ();
+            // including an empty extension or no file name at all, is rejected.
+            string ext = Path.GetExtension (fileName)?.ToLower () ?? "";
             if (ext.Length < 3)
                 return false;
             // This is a substring search in the dialog filter text, not a match against a list of
@@ -95,8 +95,9 @@ namespace WelviMex.Common
 
         static public bool IsPcfFile (string fileName)
         {
-            // Case-insensitive, because the extension is lowercased before comparing with ".pcf".
-            return Path.GetExtension (fileName).ToLower () == GlobalCnsts.PrinterConfigExt;
+            // Case-insensitive, because the extension is lowercased before comparing with ".pcf";
+            // no file name is no pcf file.
+            return Path.GetExtension (fileName)?.ToLower () == GlobalCnsts.PrinterConfigExt;
         }
     }
 }
